@@ -1,0 +1,23 @@
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms; 
+using Newtonsoft.Json;
+
+namespace HaloBatch {
+  public interface IDO {
+    void IT();
+  }
+
+  public static class Util1
+  {
+    [DllImport("user32.dll")]
+    public static extern int GetFocus();
+
+    [DllImport("user32.dll")]
+    public static extern int SendMessage (int hWnd, int wMsg, int wParam, int lParam);
+
+    [DllImport("user32.dll", SetLastError=true, CharSet=CharSet.Auto)]
+    public static extern int GetClassName(int hWnd, StringBuilder lpClassName, int nMaxCount); 
+
+  }
+}
