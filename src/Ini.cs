@@ -86,7 +86,7 @@ namespace HaloBatch
             return ReadStr(Section, Key, "");
         }
 
-        public int ReadInt(string Section, string Key, int dflt)
+        public int ReadInt(string Section, string Key, int dflt = 0)
         {
             return G.parsei(G.ExtractRegex(ReadStr(Section, Key), "[0-9a-fA-F-Xx]+", 0), dflt);
         }
@@ -239,7 +239,7 @@ namespace HaloBatch
             return llines;
         }
 
-        public List<string> ReadLines(string section, bool secure)
+        public List<string> ReadLines(string section, bool secure = true)
         {
             List<string> lines = ReadLinesI(section, secure);
             if (lines.Count < 1)

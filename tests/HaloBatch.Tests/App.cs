@@ -1,0 +1,113 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HaloBatch.Tests
+{
+    /// <summary>
+    /// The program as its start joins it: G.Startup on a copy of the shipped settings, then Form1
+    /// running on its own UI thread, once for the whole test run. Tests drive it through its menus
+    /// and answer its dialogs.
+    /// </summary>
+    public static class App
+    {
+        public static Form1 Main;
+        public static string Dir = Path.GetDirectoryName(typeof(App).Assembly.Location);
+        public static string Root = Path.GetFullPath(Path.Combine(Dir, "..", "..", "..", "..", ".."));
+        static readonly object once = new object();
+
+        public static void Start()
+        {
+            lock (once)
+            {
+                if (Main != null)
+                    return;
+                var ready = new ManualResetEvent(false);
+                var ui = new Thread(() =>
+                {
+                    Program.args = new string[0];
+                    G.Startup();
+                    Main = new Form1();
+                    Main.Shown += (s, e) => ready.Set();
+                    Application.Run(Main);
+                });
+                ui.SetApartmentState(ApartmentState.STA);
+                ui.IsBackground = true;
+                ui.Start();
+                Assert.True(ready.WaitOne(60000), "main window did not show");
+            }
+        }
+
+        public static T UI<T>(Func<T> f)
+        {
+            return (T)Main.Invoke(f);
+        }
+
+        public static void UI(Action a)
+        {
+            Main.Invoke(a);
+        }
+
+        /// <summary>
+        /// Runs a menu item of the main window (path of item texts) as a click does.
+        /// </summary>
+        public static void Click(params string[] path)
+        {
+            Main.BeginInvoke(new Action(() =>
+            {
+                var strip = Main.Controls.OfType<MenuStrip>().First();
+                ToolStripItem item = strip.Items.Cast<ToolStripItem>().First(i => i.Text == path[0]);
+                foreach (string p in path.Skip(1))
+                {
+                    ((ToolStripMenuItem)item).ShowDropDown();
+                    item = ((ToolStripMenuItem)item).DropDownItems.Cast<ToolStripItem>().First(i => i.Text == p);
+                }
+                item.PerformClick();
+            }));
+        }
+
+        /// <summary>
+        /// Waits for an open dialog whose title contains title, fills its text boxes in order
+        /// (null leaves one as it is) and presses OK, or Cancel when values is null.
+        /// </summary>
+        public static void Answer(string title, params string[] values)
+        {
+            Form dlg = WaitFor(() => UI(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Main && f.Visible && f.Text.Contains(title))), 20000);
+            Assert.True(dlg != null, "no dialog " + title);
+            UI(() =>
+            {
+                var boxes = dlg.Controls.OfType<TextBox>().OrderBy(t => t.Top).ToList();
+                for (int ix = 0; values != null && ix < values.Length; ix++)
+                    if (values[ix] != null)
+                        boxes[ix].Text = values[ix];
+                dlg.DialogResult = values == null ? DialogResult.Cancel : DialogResult.OK;
+            });
+        }
+
+        public static T WaitFor<T>(Func<T> f, int ms = 15000)
+        {
+            var sw = Stopwatch.StartNew();
+            T v = default(T);
+            while (sw.ElapsedMilliseconds < ms)
+            {
+                v = f();
+                if (v != null && !v.Equals(default(T)))
+                    return v;
+                Thread.Sleep(100);
+            }
+            return v;
+        }
+
+        public static string Log()
+        {
+            using (var s = new FileStream(Path.Combine(Dir, "HaloDevMan.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return new StreamReader(s).ReadToEnd();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace HaloBatch.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void MainWindowStartsOnShippedSettingsWithItsMenus()
+        {
+            App.Start();
+            string[] menus = App.UI(() => App.Main.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+            Assert.Equal(new[] { "File", "Devices", "Actions", "View", "CHECK" }, menus.Where(m => m != "").Take(5).ToArray());
+            Assert.Contains("MainWindow done", App.Log());
+        }
+    }
+}
