@@ -20,6 +20,7 @@ namespace HaloBatch.Tests
         public static Form1 Main;
         public static string Dir = Path.GetDirectoryName(typeof(App).Assembly.Location);
         public static string Root = Path.GetFullPath(Path.Combine(Dir, "..", "..", "..", "..", ".."));
+        public static string Work = Path.Combine(Dir, "work");
         static readonly object once = new object();
 
         public static void Start()
@@ -29,18 +30,36 @@ namespace HaloBatch.Tests
                 if (Main != null)
                     return;
                 var ready = new ManualResetEvent(false);
+                Exception fault = null;
                 var ui = new Thread(() =>
                 {
-                    Program.args = new string[0];
+                    try
+                    {
+                    // A copy of the shipped settings whose log and downloads stay in Work (the
+                    // test host's own folder is the program's start folder here).
+                    Directory.CreateDirectory(Work);
+                    string ini = Path.Combine(Work, "HaloDevMan.ini");
+                    File.Copy(Path.Combine(Dir, "HaloDevMan.ini"), ini, true);
+                    var copy = new Ini(ini);
+                    copy.WriteStr("opts", "hdmlog", Work);
+                    copy.WriteStr("opts", "downloads", Path.Combine(Work, "RESULTS"));
+                    Program.args = new string[] { ini };
                     G.Startup();
+                    Directory.SetCurrentDirectory(Work);
                     Main = new Form1();
                     Main.Shown += (s, e) => ready.Set();
                     Application.Run(Main);
+                    }
+                    catch (Exception e)
+                    {
+                        fault = e;
+                        ready.Set();
+                    }
                 });
                 ui.SetApartmentState(ApartmentState.STA);
                 ui.IsBackground = true;
                 ui.Start();
-                Assert.True(ready.WaitOne(60000), "main window did not show");
+                Assert.True(ready.WaitOne(60000) && fault == null, "main window did not show " + fault);
             }
         }
 
@@ -106,7 +125,7 @@ namespace HaloBatch.Tests
 
         public static string Log()
         {
-            using (var s = new FileStream(Path.Combine(Dir, "HaloDevMan.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var s = new FileStream(Path.Combine(Work, "HaloDevMan.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 return new StreamReader(s).ReadToEnd();
         }
     }

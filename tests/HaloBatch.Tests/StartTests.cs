@@ -10,8 +10,8 @@ namespace HaloBatch.Tests
         public void MainWindowStartsOnShippedSettingsWithItsMenus()
         {
             App.Start();
-            string[] menus = App.UI(() => App.Main.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
-            Assert.Equal(new[] { "File", "Devices", "Actions", "View", "CHECK" }, menus.Where(m => m != "").Take(5).ToArray());
+            string[] menus = App.UI(() => App.Main.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripItem>().Where(i => i.Available).Select(i => i.Text).ToArray());
+            Assert.Equal(new[] { "File", "Devices", "Actions", "View", "CHECK" }, menus);
             Assert.Contains("MainWindow done", App.Log());
         }
     }
