@@ -5,14 +5,15 @@ set -e
 cd "$(dirname "$0")"
 dotnet build tests/HaloBatch.Tests
 bash stubs/seed-registry.sh
+export d=${XVFB_DISPLAY:-98}
 exec unshare -n bash -c '
 ip link set lo up
 ip link set lo multicast on
 ip route add 224.0.0.0/4 dev lo
-Xvfb :98 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+Xvfb :$d -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
 xvfb=$!
 trap "kill $xvfb" EXIT
 sleep 1
-export DISPLAY=:98 PATH="$PWD/stubs/bin:$PATH" MONO_IOMAP=all
-dotnet test tests/HaloBatch.Tests --no-build
-'
+export DISPLAY=:$d PATH="$PWD/stubs/bin:$PATH" MONO_IOMAP=all
+dotnet test tests/HaloBatch.Tests --no-build "$@"
+' _ "$@"

@@ -63,6 +63,26 @@ namespace HaloBatch.Tests
             }
         }
 
+        /// <summary>
+        /// Starts a device stand-in (stubs/DeviceStandin) with its arguments, e.g. "--ip 127.0.0.2",
+        /// and waits until its web check answers. It ends with the test run.
+        /// </summary>
+        public static Process Device(string args)
+        {
+            Start();
+            var p = Process.Start(new ProcessStartInfo("mono", Path.Combine(Root, "stubs", "DeviceStandin", "bin", "Debug", "net48", "DeviceStandin.exe") + " " + args)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            p.OutputDataReceived += (s, e) => { };
+            p.BeginOutputReadLine();
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+            string ip = args.Split(' ')[1];
+            Assert.True(WaitFor(() => HaloDeviceScanner.TryURL("http://" + ip + "/logout.html").Result), "device stand-in " + args);
+            return p;
+        }
+
         public static T UI<T>(Func<T> f)
         {
             return (T)Main.Invoke(f);
