@@ -65,7 +65,7 @@ namespace HaloBatch
         bool done;
         do 
         { PacketsBusy = false;
-          done = webSocket == null  ||  await ready.WaitAsync (20000); 
+          done = webSocket == null  ||  await ready.WaitAsync (G.ini.ReadInt ("opts", "wsto", 20000)); 
         } while (!done && PacketsBusy);
         if (returned != null)
           res = returned;

@@ -77,10 +77,94 @@ namespace HaloBatch.Tests
             });
             p.OutputDataReceived += (s, e) => { };
             p.BeginOutputReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+            devices.Add(p);
             string ip = args.Split(' ')[1];
             Assert.True(WaitFor(() => HaloDeviceScanner.TryURL("http://" + ip + "/logout.html").Result), "device stand-in " + args);
             return p;
+        }
+
+        /// <summary>
+        /// Writes the running settings plus extra sections to a temporary copy, signs it with the
+        /// program's own `password:` start option (a separate run that signs and exits) and makes
+        /// it the running settings, reloading the menus as RELOAD does.
+        /// </summary>
+        public static void Sign(string sections)
+        {
+            Start();
+            string path = Path.Combine(Work, "signed.ini");
+            File.WriteAllText(path, File.ReadAllText(Path.Combine(Work, "HaloDevMan.ini")) + "\r\n" + sections.Replace("\n", "\r\n"));
+            // The signing run logs apart, so that it does not rotate this run's log.
+            new Ini(path).WriteStr("opts", "hdmlog", Path.Combine(Work, "sign"));
+            var p = Process.Start(new ProcessStartInfo("mono", Path.Combine(Dir, "HaloBatch.exe") + " " + path + " password:/global") { UseShellExecute = false });
+            Assert.True(p.WaitForExit(60000), "signing run did not exit");
+            UI(() =>
+            {
+                G.ini = new Ini(path);
+                Main.LoadMenus();
+            });
+        }
+
+        /// <summary>
+        /// Answers the open-file dialog titled title with path, as a user typing it does.
+        /// </summary>
+        public static void AnswerFile(string title, string path)
+        {
+            Form dlg = WaitFor(() => UI(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.Text == title)), 20000);
+            Assert.True(dlg != null, "no file dialog " + title);
+            UI(() =>
+            {
+                var all = new System.Collections.Generic.List<Control>();
+                Action<Control> walk = null;
+                walk = c => { all.Add(c); foreach (Control k in c.Controls) walk(k); };
+                walk(dlg);
+                all.OfType<System.Windows.Forms.ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                all.OfType<Button>().First(b => b.Text == "Open" || b.Text == "Save").PerformClick();
+            });
+        }
+
+        /// <summary>
+        /// The row of the device at address, once it exists.
+        /// </summary>
+        public static HaloClient Row(string address)
+        {
+            return WaitFor(() => UI(() => G.halos.Find(h => h.IPAddress == address)));
+        }
+
+        /// <summary>
+        /// Waits until the device at address shows a status that starts with status.
+        /// </summary>
+        public static bool Status(string address, string status, int ms = 30000)
+        {
+            return WaitFor(() => UI(() => G.halos.Exists(h => h.IPAddress == address && h.ErrMsg.StartsWith(status))), ms);
+        }
+
+        public static string State(string address)
+        {
+            using (var c = new System.Net.WebClient())
+                return c.DownloadString("http://" + address + "/api/config/gstate");
+        }
+
+        static System.Collections.Generic.List<Process> devices = new System.Collections.Generic.List<Process>();
+
+        /// <summary>
+        /// Ends the device stand-ins started so far and clears the table.
+        /// </summary>
+        public static void ClearDevices()
+        {
+            foreach (Process p in devices)
+                try { p.Kill(); p.WaitForExit(5000); } catch { }
+            devices.Clear();
+            UI(() => Main.ClearHalos());
+        }
+
+        /// <summary>
+        /// A device list as File > Save Device List writes it: address, port and no logon.
+        /// </summary>
+        public static string Hlo(string name, params string[] addresses)
+        {
+            string path = Path.Combine(Work, name);
+            File.WriteAllLines(path, addresses.Select(a => Form1.ObFus(a + "\n80\n" + Form1.ObFus("\n", 1), 0)));
+            return path;
         }
 
         public static T UI<T>(Func<T> f)
@@ -118,7 +202,7 @@ namespace HaloBatch.Tests
         public static void Answer(string title, params string[] values)
         {
             Form dlg = WaitFor(() => UI(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Main && f.Visible && f.Text.Contains(title))), 20000);
-            Assert.True(dlg != null, "no dialog " + title);
+            Assert.True(dlg != null, "no dialog " + title + " in " + UI(() => string.Join("|", Application.OpenForms.Cast<Form>().Select(f => f.Text + f.Visible))));
             UI(() =>
             {
                 var boxes = dlg.Controls.OfType<TextBox>().OrderBy(t => t.Top).ToList();
