@@ -501,7 +501,8 @@ namespace HaloBatch
                     G.Log("P6 wait done " + b);
                     foreach (Ping p in pl)
                     {
-                        p.SendAsyncCancel();
+                        // Mono throws when no send is in progress; .NET Framework ignores it.
+                        try { p.SendAsyncCancel(); } catch (InvalidOperationException) { }
                         p.Dispose();
                     }
                     Process process = Process.Start(new ProcessStartInfo
