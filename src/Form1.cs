@@ -2943,6 +2943,8 @@ namespace HaloBatch
 				h.mymac = a[3];
 				h.Username = a[4];
 				h.Password = UnobFus(a[5], 1);
+				h.WorkingUsername = h.Username;
+				h.WorkingPassword = h.Password;
 				}
 			}
 		public static void LoadDeviceList(string fn)

@@ -2039,7 +2039,7 @@ namespace HaloBatch
 			if (now < EventLogPollTime + EventLogPollDelay)
 				return;
 			EventLogPollTime = now;
-			long offset = 60000 * G.ini.ReadInt("opts", "evtlogoffset", (int)(EventLogPollDelay * 2));
+			long offset = 60000 * G.ini.ReadInt("opts", "evtlogoffset", (int)(EventLogPollDelay * 2 / 60000));
 			var d = DateTime.Now;
 			d = d.AddMilliseconds(-offset);
 			string evt = "evt";
