@@ -336,7 +336,7 @@ namespace HaloBatch
 					continue;
 				cnt++;
 				string aa = ha.find(key, null, null);
-				if (aa == null)
+				if (string.IsNullOrEmpty(aa))
 					NullList += ha.mymac + " ";
 				else
 					{
@@ -385,9 +385,8 @@ namespace HaloBatch
 					{
 					if (Expr3(expa, ha) == 0)
 						continue;
-					key = Expr[0];
 					}
-				string aa = ha.find(key, null, null);
+				string aa = ha.find(expa.Length > 1 ? Expr[0] : key, null, null);
 				if (string.IsNullOrWhiteSpace(aa))
 					{
 					if (ignorenull)
@@ -584,7 +583,7 @@ namespace HaloBatch
 						case "same":
 							if (CountVals(bits[1]) > 1)
 								{
-								if (DifList != "" || NullList != "")
+								if (ValDict.Count > 1 || NullList != "")
 									{
 									CheckErrors++;
 									if (MBShow(bits[2], "Problem", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
