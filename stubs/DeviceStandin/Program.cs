@@ -1,4 +1,4 @@
-// Stand-in for one networked HALO sensor device: serves the device's HTTP API (JSON state, digest
+// Stand-in for one networked sensor device: serves the device's HTTP API (JSON state, digest
 // logon, reboot, package upload, time, logs) on one address so that HaloBatch can run against it.
 // Usage: mono DeviceStandin.exe --ip 127.0.0.2 [--port 80] [--mac b8-27-eb-00-00-02]
 //        [--user U [--pass P]] [--halo4] [--firsttime] [--eula] [--upgrade] [--mdns] [--name Dev2]
