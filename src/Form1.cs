@@ -1238,6 +1238,8 @@ namespace HaloBatch
 			int fff = 0;
 			foreach (ToolStripMenuItem item1 in menuStrip1.Items)
 				{
+				if ((string)item1.Tag == "custom" && item1.Text == "CANCEL")
+					fff++;
 				if ((string)item1.Tag == "custom" && item1.Text != "CANCEL")
 					{
 					if (item1.Text != s)
