@@ -2382,7 +2382,7 @@ namespace HaloBatch
 					{
 					if (cmd.StartsWith("$$$"))
 						{
-						cmd = cmd.Substring(2);
+						cmd = cmd.Substring(3);
 						parts = cmd.Split(new char[] { ' ' }, 3);
 						AddContextMenuItem(parts[0], parts[2]);
 						cmd = parts[1] + "=" + parts[2];
@@ -2392,6 +2392,7 @@ namespace HaloBatch
 						cmd = cmd.Substring(2);
 						parts = cmd.Split(new char[] { ' ' }, 2);
 						AddContextMenuItem(parts[0], parts[1]);
+						continue;
 						}
 					}
 				if (cmd.StartsWith("-"))

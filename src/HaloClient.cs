@@ -1982,10 +1982,11 @@ namespace HaloBatch
 					}
 					G.Log("H4: Device type HALO-4 " + IsHalo4);
 				}
-				recvdAuthInfo = response.Headers.WwwAuthenticate.ToString()
-					.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
-					.Select(t => t.Split('='))
-					.ToDictionary(t => t[0], t => t.ElementAtOrDefault(1));
+				if (response.Headers.WwwAuthenticate.Count > 0)
+					recvdAuthInfo = response.Headers.WwwAuthenticate.ToString()
+						.Split(new char[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries)
+						.Select(t => t.Split('='))
+						.ToDictionary(t => t[0], t => t.ElementAtOrDefault(1));
 			}
 			request.Content?.Dispose();
 			request.Dispose();

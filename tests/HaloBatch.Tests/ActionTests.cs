@@ -387,7 +387,7 @@ namespace HaloBatch.Tests
         public void RowMenuRunsItsActionOnTheClickedRowOnly()
         {
             Setup("[cmenu]\nRename=DeviceName\nLogon=SingleLogon\n[actions]\nHere=.." + Cfg + "{'site':'%IP%'}\nWide=..." + Cfg + "{'wide':'%IP%'}\n",
-                A, B, C + " --halo4 --user tech2 --pass pw2");
+                A, B, C + " --user tech2 --pass pw2");
             RowMenu(B, "Rename");
             App.Answer("Device Name", null);
             RowMenu(B, "Rename");
@@ -400,6 +400,22 @@ namespace HaloBatch.Tests
             RowMenu(C, "Logon");
             App.Answer("Single Logon User", "tech2", "pw2");
             Assert.True(App.Status(C, "connected"));
+        }
+
+        [Fact]
+        public void LayoutLinesBuildSubmenusSeparatorsAndRowMenuOnlyEntries()
+        {
+            Setup("[actions]\n*Setup\nName=" + Cfg + "{'name':'%IP%'}\n-\nNOCLOSE\n*Deep\nDeep=" + Cfg + "{'deep':'%IP%'}\n*\n*\n"
+                + "$$Ctx " + Cfg + "{'ctx':'%IP%'}\n$$$Both Menu " + Cfg + "{'both':'%IP%'}\nTop=" + Cfg + "{'top':'%IP%'}\n", A, B);
+            Func<ToolStripItem, string> show = null;
+            show = i => (i is ToolStripSeparator ? "-" : i.Text)
+                + ((i as ToolStripMenuItem)?.HasDropDownItems == true ? "(" + string.Join(",", ((ToolStripMenuItem)i).DropDownItems.Cast<ToolStripItem>().Select(show)) + ")" : "");
+            Assert.Equal("Setup(Name,-,Deep(Deep)),Menu,Top", App.UI(() => string.Join(",", App.Main.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripMenuItem>()
+                .First(i => i.Text == "Actions").DropDownItems.Cast<ToolStripItem>().Select(show))));
+            RowMenu(B, "Ctx");
+            RowMenu(B, "Both");
+            Assert.True(Has(B, "\"ctx\":\"127.0.0.31\"", "\"both\":\"127.0.0.31\""));
+            Assert.DoesNotMatch("ctx|both", St(A));
         }
 
         [Fact]

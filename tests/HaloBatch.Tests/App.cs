@@ -46,6 +46,9 @@ namespace HaloBatch.Tests
                     Program.args = new string[] { ini };
                     G.Startup();
                     Directory.SetCurrentDirectory(Work);
+                    // Mono's file dialogs open in the folder they last used; one that is gone (a
+                    // moved checkout) stops them with a message, so they start from Work instead.
+                    typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetMethod("RemoveClassValue").Invoke(null, new object[] { "FileDialog", "LastFolder" });
                     Main = new Form1();
                     Main.Shown += (s, e) => ready.Set();
                     Application.Run(Main);
