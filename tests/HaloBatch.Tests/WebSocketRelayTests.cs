@@ -169,6 +169,15 @@ namespace HaloBatch.Tests
             }
         }
 
+        // Starts a server on a thread of its own, as Form1 does on its UI thread: its endless async
+        // void loop started on the test's thread would join xunit's context, which waits for it.
+        static void StartServer(Action start)
+        {
+            var t = new Thread(() => start());
+            t.Start();
+            t.Join();
+        }
+
         static string RelayAsk(string header, string body)
         {
             lock (relayOnce)
@@ -177,7 +186,7 @@ namespace HaloBatch.Tests
                 {
                     // as Form1 starts it, with opts relay set for that start only
                     G.ini.WriteStr("opts", "relay", RelayPort.ToString());
-                    Task.Run(() => Relay.StartServerAsync()).Wait();
+                    StartServer(Relay.StartServerAsync);
                     G.ini.RemoveKey("opts", "relay");
                     relayStarted = true;
                 }
@@ -223,7 +232,7 @@ namespace HaloBatch.Tests
         {
             App.Start();
             G.ini.WriteStr("opts", "wssrv", "http://127.0.0.90:18091/");
-            Task.Run(() => WSServer.Create()).Wait();    // as Form1 starts it
+            StartServer(WSServer.Create);    // as Form1 starts it
             G.ini.RemoveKey("opts", "wssrv");
             using (var hc = new HttpClient())
                 Assert.Equal(400, (int)hc.GetAsync("http://127.0.0.90:18091/").Result.StatusCode);
