@@ -2,7 +2,7 @@
 # Starts HaloBatch under Mono with the Windows-host stand-ins from stubs/ in place:
 #   bash run.sh [settings.ini] [list.hlo] [other args]
 # libkernel32.so / libuser32.so (built beside the exe by the build), the MachineGuid
-# registry value (stubs/seed-registry.sh) and netsh / explorer.exe (stubs/bin on PATH).
+# registry value (stubs/seed-registry.sh) and arp / netsh / explorer.exe (stubs/bin on PATH).
 root=$(cd "$(dirname "$0")" && pwd)
 out="$root/src/bin/Debug/net48"
 for f in HaloBatch.exe libkernel32.so libuser32.so; do

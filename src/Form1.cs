@@ -98,6 +98,7 @@ namespace HaloBatch
 					{
 					ha.GetState(polltime);
 					}
+				CompareHalos.Compare();
 				}
 			catch (Exception ee)
 				{
@@ -553,8 +554,11 @@ namespace HaloBatch
 							if (CountVals(bits[1]) > 1)
 								{
 								if (NullList.Length > 5 && NotNullList.Length > 5)
-									if (MBShow(((NullList.Length > NotNullList.Length) ? (NotNullList.Length+" with") : (NullList.Length+" without")) + "\r\n" + bits[2], "Problem", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
+									{
+									CheckErrors++;
+									if (MBShow(((NullList.Length > NotNullList.Length) ? (NotNullList+" with") : (NullList+" without")) + "\r\n" + bits[2], "Problem", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
 										return;
+									}
 								}
 							break;
 						case "showdif":
@@ -1339,7 +1343,7 @@ namespace HaloBatch
 		 *********************************************************************/
 		public static string ComparableVers(string ver)
 			{
-			string x = G.ExtractRegex(ver, "(\\d+.)+\\d+");
+			string x = G.ExtractRegex(ver, "(\\d+.)+\\d+", 0);
 			var x2 = Regex.Matches(x, "\\d+");
 			String rr = "";
 			for (int ij = 0; ij < x2.Count; ij++)

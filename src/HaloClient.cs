@@ -1440,9 +1440,9 @@ namespace HaloBatch
 								}
 								Interlocked.Increment(ref ReqBusy);
 								string url2 = EditStr(bits[1]);
-								url2 = url2.Replace("%*", "~");
+								url2 = url2.Replace("%*", "~").Replace("_ESCAPED_TILDE_", "~");
 								G.Log(IPAddress + " " + method + " " + url2);
-								string reply2 = await Fetch(1, url2, method, data, (json == null) ? ((bits.Count() > 2) ? EditStr(bits[2], 1) : null) : json);
+								string reply2 = await Fetch(1, url2, method, data, (json == null) ? ((bits.Count() > 2) ? EditStr(bits[2], 1).Replace("_ESCAPED_TILDE_", "~") : null) : json);
 								if (doReboot && reply2 != "")
 								{
 									Reboot(0);
@@ -1546,13 +1546,24 @@ namespace HaloBatch
 
 			if ((opts & 256) == 0)
 			{
+				int cnt = 0;
+				while (DoingSetTime && (opts & 1) == 0)
+				{
+					if (cnt == 0)
+						G.Log(IPAddress + " holding " + requestUrl);
+					await Task.Delay(500);
+					cnt++;
+				}
+				if (cnt > 0)
+					G.Log(IPAddress + " running " + requestUrl);
+
 				int LOcnt = 0;
 				opts |= 256;
 				while (Interlocked.Exchange(ref FetchCount, 1) > 0)
 				{
 					if (LOcnt < 3)
 						G.Log(IPAddress + " overlapping " + requestUrl + " with " + OverlappingReq + " " + LOcnt);
-					Thread.Sleep(1000);
+					await Task.Delay(1000);
 					LOcnt++;
 				}
 				if (LOcnt > 0)
@@ -1563,17 +1574,6 @@ namespace HaloBatch
 				Interlocked.Exchange(ref FetchCount, 0);
 				return retval1;
 			}
-
-			int cnt = 0;
-			while (DoingSetTime && (opts & 1) == 0)
-			{
-				if (cnt == 0)
-					G.Log(IPAddress + " holding " + requestUrl);
-				Thread.Sleep(500);
-				cnt++;
-			}
-			if (cnt > 0)
-				G.Log(IPAddress + " running " + requestUrl);
 
 			if (NoStatus == 0)
 				NoStatus = G.ini.ReadInt("opts", "nostatus", 0) == 1 ? 1 : -1;

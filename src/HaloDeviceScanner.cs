@@ -100,6 +100,8 @@ namespace HaloBatch
             {
                 if ((G.Trace & 4) != 0)
                     G.Log("GetMore already has " + gip.IPAddress);
+                if ((gip.source & 1) != 0)
+                    Interlocked.Decrement(ref PingScan.scan_ip_busy);
                 return;
             }
             Interlocked.Increment(ref GetMores);

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 
 namespace HaloBatch.ProtocolHeaderDefinition
 {
@@ -122,13 +121,14 @@ namespace HaloBatch.ProtocolHeaderDefinition
         public ushort Sequence;
 
         /// <summary>
-        /// Reads the echo id and sequence at buffer[offset] and moves offset past them.
+        /// Reads the echo id and sequence at the start of payload, the bytes that followed the
+        /// ICMPv6 header, and moves offset past them.
         /// </summary>
-        public static Icmpv6EchoRequest Create(byte[] buffer, ref int offset)
+        public static Icmpv6EchoRequest Create(byte[] payload, ref int offset)
         {
             Icmpv6EchoRequest e = new Icmpv6EchoRequest();
-            e.Id = InternetChecksum.GetUShort(buffer, offset);
-            e.Sequence = InternetChecksum.GetUShort(buffer, offset + 2);
+            e.Id = InternetChecksum.GetUShort(payload, 0);
+            e.Sequence = InternetChecksum.GetUShort(payload, 2);
             offset += Icmpv6EchoRequestLength;
             return e;
         }
@@ -163,58 +163,34 @@ namespace HaloBatch.ProtocolHeaderDefinition
     }
 
     /// <summary>
-    /// Converts between IPEndPoint and the Windows sockaddr_in / sockaddr_in6 byte layouts.
+    /// Converts between IPEndPoint and the Windows sockaddr_in6 byte layout.
     /// </summary>
     public static class SockaddrConvert
     {
-        const ushort AfInet = 2;
         const ushort AfInet6 = 23;
 
         public static byte[] GetSockaddrBytes(IPEndPoint endPoint)
         {
-            byte[] addr = endPoint.Address.GetAddressBytes();
-            byte[] sa;
-            if (endPoint.AddressFamily == AddressFamily.InterNetworkV6)
-            {
-                sa = new byte[28];
-                Array.Copy(addr, 0, sa, 8, 16);
-                uint scope = (uint)endPoint.Address.ScopeId;
-                sa[24] = (byte)scope;
-                sa[25] = (byte)(scope >> 8);
-                sa[26] = (byte)(scope >> 16);
-                sa[27] = (byte)(scope >> 24);
-            }
-            else
-            {
-                sa = new byte[16];
-                Array.Copy(addr, 0, sa, 4, 4);
-            }
+            byte[] sa = new byte[28];
+            Array.Copy(endPoint.Address.GetAddressBytes(), 0, sa, 8, 16);
+            uint scope = (uint)endPoint.Address.ScopeId;
+            sa[24] = (byte)scope;
+            sa[25] = (byte)(scope >> 8);
+            sa[26] = (byte)(scope >> 16);
+            sa[27] = (byte)(scope >> 24);
             // Family little-endian as Windows stores it; port in network order.
-            ushort family = sa.Length == 28 ? AfInet6 : AfInet;
-            sa[0] = (byte)family;
-            sa[1] = (byte)(family >> 8);
+            sa[0] = (byte)AfInet6;
+            sa[1] = (byte)(AfInet6 >> 8);
             InternetChecksum.PutUShort(sa, 2, (ushort)endPoint.Port);
             return sa;
         }
 
         public static IPEndPoint GetEndPoint(byte[] sockaddr)
         {
-            ushort family = (ushort)(sockaddr[0] | (sockaddr[1] << 8));
-            int port = InternetChecksum.GetUShort(sockaddr, 2);
-            if (family == AfInet6)
-            {
-                byte[] addr = new byte[16];
-                Array.Copy(sockaddr, 8, addr, 0, 16);
-                long scope = (uint)(sockaddr[24] | (sockaddr[25] << 8) | (sockaddr[26] << 16) | (sockaddr[27] << 24));
-                return new IPEndPoint(new IPAddress(addr, scope), port);
-            }
-            if (family == AfInet)
-            {
-                byte[] addr = new byte[4];
-                Array.Copy(sockaddr, 4, addr, 0, 4);
-                return new IPEndPoint(new IPAddress(addr), port);
-            }
-            throw new ArgumentException("Unsupported sockaddr family " + family);
+            byte[] addr = new byte[16];
+            Array.Copy(sockaddr, 8, addr, 0, 16);
+            long scope = (uint)(sockaddr[24] | (sockaddr[25] << 8) | (sockaddr[26] << 16) | (sockaddr[27] << 24));
+            return new IPEndPoint(new IPAddress(addr, scope), InternetChecksum.GetUShort(sockaddr, 2));
         }
     }
 }

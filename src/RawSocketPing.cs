@@ -155,7 +155,7 @@ namespace HaloBatch
                         ProtocolHeaderDefinition.Icmpv6Header icmpv6RspHeader = ProtocolHeaderDefinition.Icmpv6Header.Create(rsp.receiveBuffer, ref offset);
                         byte[] icmpPayload = new byte[bytesRead - offset];
                         Array.Copy(rsp.receiveBuffer, offset, icmpPayload, 0, icmpPayload.Length);
-                        ProtocolHeaderDefinition.Icmpv6EchoRequest icmpv6echoRspHeader = ProtocolHeaderDefinition.Icmpv6EchoRequest.Create(rsp.receiveBuffer, ref offset);
+                        ProtocolHeaderDefinition.Icmpv6EchoRequest icmpv6echoRspHeader = ProtocolHeaderDefinition.Icmpv6EchoRequest.Create(icmpPayload, ref offset);
                         // Only echoes carrying our id are reported; the zone is cut, so callers
                         // get bare addresses like "fe80::1".
                         if (icmpv6echoRspHeader.Id == rsp.pingId)

@@ -3,62 +3,29 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Runtime.CompilerServices;
 using System.Text;
-
-[assembly: InternalsVisibleTo("HaloBatch.Tests")]
 
 namespace Zeroconf
 {
-    internal sealed class DnsQuestion
-    {
-        public string Name { get; set; }
-        public ushort Type { get; set; }
-        public ushort Class { get; set; }
-        public bool UnicastResponse { get; set; }
-    }
-
     internal sealed class DnsRecord
     {
         public string Name { get; set; }
         public ushort Type { get; set; }
         public ushort Class { get; set; }
-        public bool CacheFlush { get; set; }
         public uint Ttl { get; set; }
-        public byte[] Data { get; set; }
 
         // PTR: the pointed-to name; SRV: the target host name.
         public string Target { get; set; }
-        // SRV fields.
-        public ushort Priority { get; set; }
-        public ushort Weight { get; set; }
+        // SRV port.
         public ushort Port { get; set; }
         // A / AAAA.
         public IPAddress Address { get; set; }
-        // TXT strings.
-        public List<string> Text { get; set; }
-
-        public override string ToString()
-        {
-            string v;
-            switch (Type)
-            {
-                case DnsMessage.TypePtr: v = "PTR " + Target; break;
-                case DnsMessage.TypeSrv: v = "SRV " + Priority + " " + Weight + " " + Port + " " + Target; break;
-                case DnsMessage.TypeA: v = "A " + Address; break;
-                case DnsMessage.TypeAaaa: v = "AAAA " + Address; break;
-                case DnsMessage.TypeTxt: v = "TXT " + string.Join(" | ", Text); break;
-                default: v = "TYPE" + Type + " (" + Data.Length + " bytes)"; break;
-            }
-            return Name + " " + Ttl + " " + v;
-        }
     }
 
     internal sealed class DnsMessage
     {
         public const ushort TypeA = 1;
         public const ushort TypePtr = 12;
-        public const ushort TypeTxt = 16;
         public const ushort TypeAaaa = 28;
         public const ushort TypeSrv = 33;
         public const ushort ClassIn = 1;
@@ -66,17 +33,14 @@ namespace Zeroconf
         // A name may follow at most this many compression pointers (guards against loops).
         private const int MaxPointerJumps = 64;
 
-        public ushort Id { get; private set; }
         public ushort Flags { get; private set; }
         public bool IsResponse { get { return (Flags & 0x8000) != 0; } }
-        public List<DnsQuestion> Questions { get; private set; }
         public List<DnsRecord> Answers { get; private set; }
         public List<DnsRecord> Authorities { get; private set; }
         public List<DnsRecord> Additionals { get; private set; }
 
         private DnsMessage()
         {
-            Questions = new List<DnsQuestion>();
             Answers = new List<DnsRecord>();
             Authorities = new List<DnsRecord>();
             Additionals = new List<DnsRecord>();
@@ -96,13 +60,6 @@ namespace Zeroconf
             }
         }
 
-        public static DnsMessage Parse(byte[] data)
-        {
-            if (data == null)
-                throw new ArgumentNullException("data");
-            return Parse(data, data.Length);
-        }
-
         // Throws FormatException on a truncated or malformed message.
         public static DnsMessage Parse(byte[] data, int length)
         {
@@ -111,23 +68,17 @@ namespace Zeroconf
             if (length < 12 || length > data.Length)
                 throw new FormatException("DNS message shorter than its header");
             DnsMessage m = new DnsMessage();
-            m.Id = ReadUInt16(data, length, 0);
             m.Flags = ReadUInt16(data, length, 2);
             int qd = ReadUInt16(data, length, 4);
             int an = ReadUInt16(data, length, 6);
             int ns = ReadUInt16(data, length, 8);
             int ar = ReadUInt16(data, length, 10);
             int pos = 12;
+            // Questions (name, type, class) are skipped.
             for (int i = 0; i < qd; i++)
             {
-                DnsQuestion q = new DnsQuestion();
-                q.Name = ReadName(data, length, ref pos);
-                q.Type = ReadUInt16(data, length, pos);
-                ushort cls = ReadUInt16(data, length, pos + 2);
-                q.Class = (ushort)(cls & 0x7FFF);
-                q.UnicastResponse = (cls & 0x8000) != 0;
+                ReadName(data, length, ref pos);
                 pos += 4;
-                m.Questions.Add(q);
             }
             for (int i = 0; i < an; i++)
                 m.Answers.Add(ReadRecord(data, length, ref pos));
@@ -168,9 +119,7 @@ namespace Zeroconf
             DnsRecord r = new DnsRecord();
             r.Name = ReadName(d, len, ref pos);
             r.Type = ReadUInt16(d, len, pos);
-            ushort cls = ReadUInt16(d, len, pos + 2);
-            r.Class = (ushort)(cls & 0x7FFF);
-            r.CacheFlush = (cls & 0x8000) != 0;
+            r.Class = (ushort)(ReadUInt16(d, len, pos + 2) & 0x7FFF);
             r.Ttl = ((uint)ReadUInt16(d, len, pos + 4) << 16) | ReadUInt16(d, len, pos + 6);
             int rdlen = ReadUInt16(d, len, pos + 8);
             pos += 10;
@@ -178,8 +127,8 @@ namespace Zeroconf
             int end = start + rdlen;
             if (end > len)
                 throw new FormatException("record data runs past the end of the message");
-            r.Data = new byte[rdlen];
-            Array.Copy(d, start, r.Data, 0, rdlen);
+            byte[] data = new byte[rdlen];
+            Array.Copy(d, start, data, 0, rdlen);
             int p = start;
             switch (r.Type)
             {
@@ -189,8 +138,6 @@ namespace Zeroconf
                 case TypeSrv:
                     if (rdlen < 7)
                         throw new FormatException("SRV record too short");
-                    r.Priority = ReadUInt16(d, len, p);
-                    r.Weight = ReadUInt16(d, len, p + 2);
                     r.Port = ReadUInt16(d, len, p + 4);
                     p += 6;
                     r.Target = ReadName(d, len, ref p);
@@ -198,23 +145,12 @@ namespace Zeroconf
                 case TypeA:
                     if (rdlen != 4)
                         throw new FormatException("A record is not 4 bytes");
-                    r.Address = new IPAddress(r.Data);
+                    r.Address = new IPAddress(data);
                     break;
                 case TypeAaaa:
                     if (rdlen != 16)
                         throw new FormatException("AAAA record is not 16 bytes");
-                    r.Address = new IPAddress(r.Data);
-                    break;
-                case TypeTxt:
-                    r.Text = new List<string>();
-                    while (p < end)
-                    {
-                        int n = d[p];
-                        if (p + 1 + n > end)
-                            throw new FormatException("TXT string runs past its record");
-                        r.Text.Add(Encoding.UTF8.GetString(d, p + 1, n));
-                        p += 1 + n;
-                    }
+                    r.Address = new IPAddress(data);
                     break;
             }
             pos = end;

@@ -30,7 +30,6 @@ namespace Zeroconf
         }
         public string Name { get; private set; }
         public int Port { get; private set; }
-        public override string ToString() { return Name + ":" + Port; }
     }
 
     internal sealed class ZeroconfHost : IZeroconfHost
@@ -48,10 +47,6 @@ namespace Zeroconf
         public string IPAddress { get; private set; }
         public IReadOnlyList<string> IPAddresses { get; private set; }
         public IReadOnlyDictionary<string, IService> Services { get; private set; }
-        public override string ToString()
-        {
-            return DisplayName + " " + string.Join(",", IPAddresses) + " " + string.Join(",", Services.Values);
-        }
     }
 
     public static class ZeroconfResolver

@@ -6,7 +6,7 @@
  * Under Mono there are no native window handles, so no window has the focus:
  * GetFocus returns 0, GetClassName gives an empty name and SendMessage does
  * nothing and returns 0. Mono on Linux treats CharSet.Auto as Ansi and finds
- * the plain names (8-bit text); the W names (UTF-16 text) are there too.
+ * the plain names (8-bit text).
  */
 #include <stdint.h>
 #include <stddef.h>
@@ -24,14 +24,6 @@ int32_t GetClassName(int32_t hwnd, char *name, int32_t max)
     return 0;
 }
 
-int32_t GetClassNameW(int32_t hwnd, uint16_t *name, int32_t max)
-{
-    (void)hwnd;
-    if (name != NULL && max > 0)
-        name[0] = 0;
-    return 0;
-}
-
 /* lParam may be a number, a string or a text buffer; with no window there is nothing to do. */
 int32_t SendMessage(int32_t hwnd, int32_t msg, intptr_t wparam, intptr_t lparam)
 {
@@ -41,6 +33,3 @@ int32_t SendMessage(int32_t hwnd, int32_t msg, intptr_t wparam, intptr_t lparam)
     (void)lparam;
     return 0;
 }
-
-int32_t SendMessageW(int32_t hwnd, int32_t msg, intptr_t wparam, intptr_t lparam)
-    __attribute__((alias("SendMessage")));

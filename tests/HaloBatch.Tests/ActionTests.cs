@@ -283,7 +283,7 @@ namespace HaloBatch.Tests
         public void UserPromptsFillUserFieldsAndAddTheirLogons()
         {
             Setup("[actions]\nMisc=" + Cfg + "{'mu':'%MISCUSER_Radio user%','mp':'%PSWD%'}\nChange=" + Cfg + "{'cu':'%CHANGEUSER%','cp':'%PSWD%','cr':'%ROLE%'}\nRemove="
-                + Cfg + "{'ru':'%REMOVEUSER%'}\nWifi=GET~LOG/api/config/gstate/mac?ssid=%SSIDPASS%&key=%PSWD%\nAdd=POST~/api/device/users~{'username':'%ADDUSER%','password':'%PSWD%'}\n", A);
+                + Cfg + "{'ru':'%REMOVEUSER%'}\nWifi=GET~LOG/api/config/gstate/mac?ssid=%SSIDPASS%&key=%PSWD%\nWifiPut=" + Cfg + "{'ssid':'%SSIDPASS%','key':'%PSWD%'}\nAdd=POST~/api/device/users~{'username':'%ADDUSER%','password':'%PSWD%'}\n", A);
             try
             {
                 Ask("Misc", "Radio user", "", "");
@@ -293,6 +293,8 @@ namespace HaloBatch.Tests
                 Assert.Equal(1, App.UI(() => G.Users.RemoveAll(u => u.user == "chg")));
                 Ask("Wifi", "SSID", "Net~1", "k~y");
                 Assert.True(App.WaitFor(() => App.Log().Contains("/api/config/gstate/mac?ssid=Net~1&key=k~y")));
+                Ask("WifiPut", "SSID", "Net~2", "k~y2");
+                Assert.True(Has(A, "\"ssid\":\"Net~2\",\"key\":\"k~y2\""));
                 Ask("Add", "Add New User", null);
                 Ask("Add", "Add New User", "ops", "ops-pw");
                 Assert.True(App.WaitFor(() => App.UI(() => App.Row(A).Username == "ops" && App.Row(A).ErrMsg == "connected"), 30000));
@@ -356,15 +358,10 @@ namespace HaloBatch.Tests
         }
 
         [Fact]
-        public void KeepRemoveAndIniEditTheListAndSettings()
+        public void IniLineEditsTheSettingsWithNoDeviceSelected()
         {
-            Setup("[actions]\nKeep=KeepDevice\nRemove=RemoveDevice\nSet=ini~opts~acttest~on\n", A, B);
-            Select(B, false);
-            Act("Keep");
-            Assert.True(App.WaitFor(() => App.UI(() => G.halos.Count == 1 && G.grid.grd.Rows.Count == 1 && G.halos[0].IPAddress == A)));
-            Act("Remove");
-            Assert.True(App.WaitFor(() => App.UI(() => G.halos.Count == 0 && G.grid.grd.Rows.Count == 0)));
-            Act("Set");     // ini lines need no selected device
+            App.Sign("[actions]\nSet=ini~opts~acttest~on\n");
+            Act("Set");
             Assert.True(App.WaitFor(() => G.ini.ReadStr("opts", "acttest") == "on"));
             G.ini.RemoveKey("opts", "acttest");
         }

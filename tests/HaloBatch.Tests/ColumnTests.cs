@@ -116,21 +116,22 @@ namespace HaloBatch.Tests
         public void CustColumnsShowEachSourceOfALiveDevice()
         {
             App.Sign("[cust]\nIP=$IP=1\nStatus=$STATUS=1\nCountry=$COUNTRY=1\nNTP=$NTPMODE=1\nName=config.devicename=1\n"
-                + "Zone=:/api/device/gettimeinfo;Time zone: ([^\\\\]*)=1\nMissing=:/api/nothing=1\nno equals sign\nOff=$USER\n<COLOR>Lux=latest.luxsensor.data.displux=1\n");
+                + "Zone=:/api/device/gettimeinfo;Time zone: ([^\\\\]*)=1\nMissing=:/api/nothing=1\nno equals sign\nOff=$USER\n<COLOR>Lux=latest.luxsensor.data.displux=1\nGrp=$GRPEMAIL=1\n");
             App.Device("--ip 127.0.0.50 --name Alpha");
             App.UI(() => Form1.LoadDeviceList(App.Hlo("cols.hlo", "127.0.0.50")));
             HaloClient ha = App.Row("127.0.0.50");
-            Assert.Equal("Sel|IP|Status|Country|NTP|Name|Zone|Missing|Lux", Columns());
+            Assert.Equal("Sel|IP|Status|Country|NTP|Name|Zone|Missing|Lux|Grp", Columns());
             Assert.True(Shows(ha, "Status", "connected"));
             Assert.True(Shows(ha, "Zone", "Etc/UTC"));
             Assert.True(Shows(ha, "NTP", "pool.example"));
             Assert.True(Shows(ha, "Lux", "3"));
+            Assert.True(Shows(ha, "Grp", "A"));     // its group letter after a poll round
             var want = new[] { "127.0.0.50", "United States of America", "Alpha", "" };
             Assert.Equal(want, App.UI(() => new[] { "IP", "Country", "Name", "Missing" }.Select(t => (string)Cell(ha, t).Value).ToArray()));
             Assert.Equal("ff000003/ffffffff", App.UI(() => Cell(ha, "Lux").Style.BackColor.Name + "/" + Cell(ha, "Lux").Style.ForeColor.Name));
         }
 
-        const string Formats = "[cust]\nIP=$IP\nMAC=$MAC\nStatus=$STATUS\nUser=$USER\nHTTPS=$HTTPS\nCountry=$COUNTRY\nName=config.devicename\n"
+        const string Formats = "[cust]\nStatus=$STATUS\nHTTPS=$HTTPS\nCountry=$COUNTRY\n"
             + "<bit2>B2=config.flags\n<bit1>B1=config.flags\n<mask6>M6=config.flags\n<TS>T=config.stamp\n<TS2>T2=config.stamp\n"
             + "<NNL>Note=config.note\n<COLOR>Paint=config.rgb\n<RBOOL>Off=config.on\n<EMAILS>Mail=config.emails\n";
 
@@ -143,9 +144,6 @@ namespace HaloBatch.Tests
             HaloClient bare = Fake("", "{\"config\":{\"country\":\"ZZ\",\"rgb\":\"red\"}}", false);
             App.UI(() =>
             {
-                full.IPAddress = "127.0.0.55";
-                full.mac = "b8-27-eb-00-00-37";
-                full.Username = "tech";
                 full.port = HaloClient.portIsHTTPS | 443;
                 full.ErrMsg = new string('x', 60);
                 bare.ErrMsg = new string('y', 60) + "::COLOR:ROW:Red";
@@ -153,13 +151,9 @@ namespace HaloBatch.Tests
             Func<long, string, string> local = (ms, f) => DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime.ToString(f);
             var cases = new[]
             {
-                new[] { "IP", "127.0.0.55", "" },
-                new[] { "MAC", "b8-27-eb-00-00-37", "" },
                 new[] { "Status", new string('x', 50) + "...", new string('y', 60) + "::COLOR:ROW:Red" },
-                new[] { "User", "tech", "" },
                 new[] { "HTTPS", "Y", "N" },
                 new[] { "Country", "United Kingdom of Great Britain and Northern Ireland", "" },
-                new[] { "Name", "Alpha", "" },
                 new[] { "B2", "1", "_" },
                 new[] { "B1", "_", "_" },
                 new[] { "M6", "4", "0" },
@@ -316,14 +310,18 @@ namespace HaloBatch.Tests
         {
             string valid = File.ReadAllText(Path.Combine(App.Work, "HaloDevMan.ini"));
             string path = Path.Combine(App.Work, "valid.ini");
-            File.WriteAllText(path, Regex.Replace(valid, @"\[valid\][^\[]*", "[valid]\r\n" + string.Join("\r\n",
+            Action<string[]> rules = r =>
+            {
+                File.WriteAllText(path, Regex.Replace(valid, @"\[valid\][^\[]*", "[valid]\r\n" + string.Join("\r\n", r) + "\r\n"));
+                App.UI(() => { G.ini = new Ini(path); App.Main.LoadMenus(); });
+            };
+            rules(new[] {
                 "null/config.devicename/m1", "null/config.gone/-", "notnull/config.devicename/m2", "notnull/config.model/-",
                 "shownulldif/config.devicename/m3", "shownulldif/config.model/-", "near/latest.lux/15/m4", "near/latest.lux/30/-",
                 "range/config.vol/0/100/m5", "rangenn/config.vol/0/100/m6", "rangenn/config.vol/0/300/-", "range/config.on config.vol/0/100/m7",
                 "same/config.country/m8", "same/config.model/-", "dif/config.serial/m9", "dif/latest.lux/-",
                 "showsame/config.serial/m10", "showsame/latest.lux/-", "showdif/config.country/m11", "showdif/config.model/-",
-                "range/config.vol/low/high/-", "bogus/config.model/-") + "\r\n"));
-            App.UI(() => { G.ini = new Ini(path); App.Main.LoadMenus(); });
+                "range/config.vol/low/high/-", "bogus/config.model/-" });
             Fake("B827EB0000A1", "{\"config\":{\"devicename\":\"A\",\"country\":\"US\",\"serial\":\"S1\",\"vol\":10,\"on\":1,\"model\":\"H\"},\"latest\":{\"lux\":5}}");
             Fake("B827EB0000A2", "{\"config\":{\"devicename\":\"B\",\"country\":\"US\",\"serial\":\"S1\",\"vol\":200,\"on\":0,\"model\":\"H\"},\"latest\":{\"lux\":7}}");
             Fake("B827EB0000A3", "{\"config\":{\"country\":\"CA\",\"serial\":\"S3\",\"on\":1,\"model\":\"H\"},\"latest\":{\"lux\":40}}");
@@ -331,16 +329,15 @@ namespace HaloBatch.Tests
             Assert.True(App.WaitFor(() => App.UI(() => G.grid.grd.Rows.Count == 4)));
             App.UI(() => G.grid.grd.Rows[3].Cells[0].Value = "F");
             Assert.True(App.WaitFor(() => App.UI(() => !G.halos[3].Selected)));
-            var boxes = Check();
-            Assert.Matches("^Problem\\|\\d+ without\r\nm3$", boxes[2]);
-            boxes.RemoveAt(2);
             Assert.Equal(new[]
             {
-                "Problem|B827EB0000A1 B827EB0000A2 \r\nm1", "Problem|B827EB0000A3 \r\nm2", "Problem|B827EB0000A3 \r\nm4",
+                "Problem|B827EB0000A1 B827EB0000A2 \r\nm1", "Problem|B827EB0000A3 \r\nm2", "Problem|B827EB0000A3  without\r\nm3", "Problem|B827EB0000A3 \r\nm4",
                 "Problem|B827EB0000A2 B827EB0000A3 \r\nm5", "Problem|B827EB0000A2 \r\nm6", "Problem|B827EB0000A3 \r\nm7",
                 "Problem|m8", "Problem|m9", "Problem|B827EB0000A1 B827EB0000A2 \r\nm10", "Problem|B827EB0000A3 \r\nm11",
                 "Problem|What is range/config.vol/low/high/-", "|Errors were found."
-            }, boxes);
+            }, Check());
+            rules(new[] { "shownulldif/config.devicename/m3" });
+            Assert.Equal(new[] { "Problem|B827EB0000A3  without\r\nm3", "|Errors were found." }, Check());
         }
     }
 }

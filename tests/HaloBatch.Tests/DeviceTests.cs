@@ -1,4 +1,10 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace HaloBatch.Tests
@@ -66,6 +72,69 @@ namespace HaloBatch.Tests
         }
 
         [Fact]
+        public void IpScanEndsWhenADeviceScanProbedSomeOfItsAddressesFirst()
+        {
+            App.Device("--ip 127.0.2.11 --mdns");
+            G.ini.WriteStr("opts", "scantime", "3");
+            try
+            {
+                App.Click("Devices", "Device Scan");
+                App.UI(() => PingScan.DoPingScan("127.0.1.0", "127.0.2.20"));
+                Assert.True(App.WaitFor(() => PingScan.IsBusy() == 0, 90000), "IP scan still busy: " + PingScan.IsBusy());
+                Assert.NotNull(App.Row("127.0.2.11"));
+            }
+            finally
+            {
+                G.ini.RemoveKey("opts", "scantime");
+            }
+        }
+
+        [Fact]
+        public void RequestsWaitingForTheClockSettingOrAnotherRequestLeaveTheWindowFree()
+        {
+            Process dev = App.Device("--ip 127.0.0.8");
+            App.UI(() => Form1.LoadDeviceList(App.Hlo("wait.hlo", "127.0.0.8")));
+            Assert.True(App.Status("127.0.0.8", "connected"));
+            HaloClient ha = App.Row("127.0.0.8");
+            // Starts a request on the UI thread, as SETCLOCKS and the actions do; the window must answer meanwhile.
+            Func<Func<Task<string>>, Task<string>> onUI = f =>
+            {
+                var r = App.Main.BeginInvoke(f);
+                Assert.True(r.AsyncWaitHandle.WaitOne(5000), "the window stopped answering");
+                return (Task<string>)App.Main.EndInvoke(r);
+            };
+            HaloClient.DoingSetTime = true;
+            Task<string> poll;
+            try
+            {
+                poll = Task.Run(() => ha.Fetch(0, "/api/config/gstate"));
+                Assert.True(App.WaitFor(() => App.Log().Contains("127.0.0.8 holding /api/config/gstate")));
+                Task<string> clock = onUI(() => ha.Fetch(1, "/api/device/settimeinfo?dt=2001-01-01 00:00:00", HttpMethod.Get, null, null, 3));
+                Assert.True(clock.Wait(10000), "the clock setting waited for the poll it holds");
+                Assert.False(poll.IsCompleted);
+            }
+            finally
+            {
+                HaloClient.DoingSetTime = false;
+            }
+            Assert.True(poll.Wait(10000));
+
+            Process.Start("kill", "-STOP " + dev.Id).WaitForExit();
+            Task<string> first, second;
+            try
+            {
+                first = onUI(() => ha.Fetch(1, "/api/config/gstate/config", HttpMethod.Put, null, "{\"a\":1}"));
+                second = onUI(() => ha.Fetch(1, "/api/config/gstate/config", HttpMethod.Put, null, "{\"b\":2}"));
+            }
+            finally
+            {
+                Process.Start("kill", "-CONT " + dev.Id).WaitForExit();
+            }
+            Assert.True(Task.WaitAll(new Task[] { first, second }, 30000));
+            Assert.True(App.State("127.0.0.8") is var s && s.Contains("\"a\":1") && s.Contains("\"b\":2"));
+        }
+
+        [Fact]
         public void StaticIpRangeGivesEachSelectedDeviceTheNextAddress()
         {
             App.Sign("[actions]\nStatic IP=$NOCONF$StaticIPRange\n");
@@ -90,17 +159,25 @@ namespace HaloBatch.Tests
             string hlo = App.Hlo("upk.hlo", "127.0.0.7");
             App.UI(() => Form1.LoadDeviceList(hlo));
             Assert.True(App.Status("127.0.0.7", "connected"));
-            string upk = Path.Combine(App.Work, "version2.4.upk");
+            string boot = Regex.Match(App.State("127.0.0.7"), "\"starttime\":\\d+").Value;
+            string upk = Path.Combine(App.Work, "version2.4.upk"), upk6 = Path.Combine(App.Work, "version2.6.upk");
             File.WriteAllBytes(upk, new byte[5000]);
+            File.WriteAllBytes(upk6, new byte[6000]);
             App.Click("Actions", "Upload Package");
             App.AnswerFile("Upload Package", upk);
             App.Answer("EULA", null);
             App.Click("Actions", "Upload Package");
             App.AnswerFile("Upload Package", upk);
             App.Answer("EULA", "Ann Tester", "Test Org", "ann@example.com", "555 0100");
+            App.Answer("Attention!");       // before 2.5 there is no preset to choose
+            // The upload ends in a reboot: the next one waits until the device has a new start time.
+            Assert.NotNull(App.WaitFor(() => { try { return App.State("127.0.0.7") is var s && s.Contains("\"size\":5000") && !s.Contains(boot) ? "" : null; } catch (WebException) { return null; } }, 30000));
+            App.Click("Actions", "Upload Package");
+            App.AnswerFile("Upload Package", upk6);
+            App.Answer("EULA", "Ann Tester", "Test Org", "ann@example.com", "555 0100");
             App.Answer("Upgrade Options");
             App.Answer("Attention!");
-            Assert.NotNull(App.WaitFor(() => App.State("127.0.0.7").Contains("\"size\":5000") ? "" : null, 30000));
+            Assert.NotNull(App.WaitFor(() => App.State("127.0.0.7").Contains("\"size\":6000") ? "" : null, 30000));
         }
     }
 }

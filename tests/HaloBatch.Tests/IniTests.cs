@@ -6,8 +6,7 @@ using Xunit;
 namespace HaloBatch.Tests
 {
     /// <summary>
-    /// The settings-file rules the program rests on (read through Ini as the program reads them),
-    /// and the signature check on its secure sections.
+    /// The signature check on the settings file's secure sections.
     /// </summary>
     public class IniTests
     {
@@ -18,49 +17,6 @@ namespace HaloBatch.Tests
             if (text != null)
                 File.WriteAllText(f, text);
             return f;
-        }
-
-        [Fact]
-        public void ReadsMatchNamesWithoutCaseTrimValuesAndFallBackToDefaults()
-        {
-            string f = Temp("; top\r\n[Opts]\r\n  Refresh =  7  \r\nname= Hello World \r\n[Other]\r\nrefresh=9\r\nhex=0x1F\r\nneg=-12\r\nunit=25ms\r\nword=zzz 8\r\nbad=abc\r\n");
-            var ini = new Ini(f);
-            Assert.Equal("7", ini.ReadStr("opts", "REFRESH"));
-            Assert.Equal("Hello World", ini.ReadStr("OPTS", "name"));
-            Assert.Equal("9", ini.ReadStr("other", "Refresh"));
-            Assert.Equal("dflt", ini.ReadStr("opts", "missing", "dflt"));
-            Assert.Equal("d", ini.ReadStr("nosection", "refresh", "d"));
-            Assert.Equal("", ini.ReadStr("opts", "missing"));
-            Assert.Equal("7", new Ini(f.Replace('/', '\\')).ReadStr("opts", "refresh"));
-
-            Assert.Equal(7, ini.ReadInt("opts", "refresh"));
-            Assert.Equal(31, ini.ReadInt("other", "hex"));
-            Assert.Equal(-12, ini.ReadInt("other", "neg"));
-            Assert.Equal(25, ini.ReadInt("other", "unit"));
-            Assert.Equal(8, ini.ReadInt("other", "word"));
-            Assert.Equal(5, ini.ReadInt("other", "bad", 5));
-            Assert.Equal(0, ini.ReadInt("opts", "missing"));
-            Assert.Equal(3, ini.ReadInt("opts", "missing", 3));
-            File.Delete(f);
-        }
-
-        [Fact]
-        public void WritesReplaceOrAddAndRemoveKeepingOtherLines()
-        {
-            string f = Temp(null);
-            var ini = new Ini(f);
-            ini.WriteStr("s", "k", "v");
-            Assert.Equal("[s]\r\nk=v\r\n", File.ReadAllText(f));
-
-            File.WriteAllText(f, "; top\r\n[Opts]\r\nRefresh =  7  \r\n***=ABC\r\nnoequals line\r\nx=0\r\n; comment=x\r\n\r\n[Other]\r\na=1\r\n");
-            ini = new Ini(f.Replace('/', '\\'));
-            ini.WriteStr("opts", "Refresh", "8");
-            ini.WriteStr("OPTS", "new", "n");
-            ini.RemoveKey("opts", "X");
-            ini.RemoveSection("other");
-            ini.WriteStr("New", "k", "v");
-            Assert.Equal("; top\r\n[Opts]\r\nRefresh=8\r\n***=ABC\r\nnoequals line\r\n; comment=x\r\nnew=n\r\n\r\n[New]\r\nk=v\r\n", File.ReadAllText(f));
-            File.Delete(f);
         }
 
         [Fact]

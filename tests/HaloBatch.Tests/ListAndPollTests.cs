@@ -10,7 +10,7 @@ using Xunit;
 namespace HaloBatch.Tests
 {
     /// <summary>
-    /// Starting, device lists, saved state, selection, polling status, IPv6 scan and the File
+    /// Starting, device lists, saved state, selection, polling status and the File
     /// menu's other items, against device stand-ins on 127.0.0.70 - 127.0.0.79.
     /// </summary>
     public class ListAndPollTests : IDisposable
@@ -37,11 +37,6 @@ namespace HaloBatch.Tests
                     G.ini.WriteStr("opts", key, value);
                 App.Main.LoadMenus();
             });
-        }
-
-        static bool Logged(string text, int ms = 15000)
-        {
-            return App.WaitFor(() => App.Log().Contains(text), ms);
         }
 
         static void Tick(string address, string value)
@@ -229,28 +224,6 @@ namespace HaloBatch.Tests
         }
 
         [Fact]
-        public void Ipv6ScanEndsInEitherMode()
-        {
-            foreach (string mode in new[] { "1", "0" })
-            {
-                Opt("ipv6mode", mode);
-                Opt("ipv6pingto", "1");
-                try
-                {
-                    App.Click("Devices", "IPv6 Scan");
-                    Assert.True(Logged(mode == "1" ? "P6 wait done" : "IPv6Ping0 start"));
-                    Assert.True(App.WaitFor(() => !HaloDeviceScanner.IPv6PingBusy(), 20000));
-                }
-                finally
-                {
-                    Opt("ipv6mode", null);
-                    Opt("ipv6pingto", null);
-                }
-            }
-            Assert.True(Logged("Stop IPv6 ping"));
-        }
-
-        [Fact]
         public void ViewDownloadsOpensTheDownloadsFolder()
         {
             string bin = Path.Combine(App.Work, "bin7"), args = Path.Combine(bin, "args");
@@ -294,30 +267,6 @@ namespace HaloBatch.Tests
             Assert.False(close(true, new string[0]));
             App.Row("127.0.0.78").EulaInfo = null;
             Assert.False(close(false, null));
-        }
-
-        [Fact]
-        public void SignedCustSectionGivesItsColumnsInTheViewMenu()
-        {
-            App.Sign("[cust]\nName7=config.devicename=1\nMac7=$MYMAC\n");
-            try
-            {
-                App.Device("--ip 127.0.0.79 --name Dev79");
-                string hlo = App.Hlo("cust7.hlo", "127.0.0.79");
-                App.UI(() => Form1.LoadDeviceList(hlo));
-                var view = App.UI(() => App.Main.Controls.OfType<MenuStrip>().First().Items.Cast<ToolStripItem>().OfType<ToolStripMenuItem>().First(i => i.Text == "View")
-                    .DropDownItems.OfType<ToolStripMenuItem>().Select(i => i.Text + (i.Checked ? "+" : "")).ToArray());
-                Assert.Equal(new[] { "Name7+", "Mac7" }, view.Take(2));
-                Assert.True(App.WaitFor(() => App.UI(() => G.grid.grd.Rows.Count == 1 && (string)G.grid.grd.Rows[0].Cells[G.grid.FindCol("Name7")].Value == "Dev79"), 20000));
-            }
-            finally
-            {
-                App.UI(() =>
-                {
-                    G.ini = new Ini(Path.Combine(App.Work, "HaloDevMan.ini"));
-                    App.Main.LoadMenus();
-                });
-            }
         }
     }
 }

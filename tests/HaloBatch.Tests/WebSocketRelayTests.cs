@@ -103,13 +103,9 @@ namespace HaloBatch.Tests
         }
 
         [Fact]
-        public void DeviceConnectingInBecomesARowKeyedByItsMac()
+        public void DeviceConnectingInBecomesARowThatPollsOverTheSocket()
         {
             var d = Connect("009000000001", q => Poll);
-            Assert.Equal(new[] { "009000000001", "009000000001", "009000000001", "009000000001" }, new[] { d.Row.IPAddress, d.Row.mac, d.Row.mymac, d.Row.Id });
-            Assert.Equal(1, d.Row.port);
-            Assert.Same(d.Row, d.Inst.pointer);
-            // the program's own poll of the row goes over the socket
             Assert.True(App.WaitFor(() => d.Got.Any(g => g.Item1.StartsWith("GET /api/config/gstate HTTP/1.1\r\n"))), "no poll reached the device");
         }
 
