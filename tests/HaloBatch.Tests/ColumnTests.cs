@@ -139,7 +139,7 @@ namespace HaloBatch.Tests
         public void FormatsAndSourcesFollowTheirRules()
         {
             App.Sign(Formats);
-            HaloClient full = Fake("B827EB000037", "{\"config\":{\"devicename\":\"Alpha\",\"country\":\"GB\",\"flags\":13,\"stamp\":1599.9,"
+            HaloClient full = Fake("B827EB000037", "{\"config\":{\"country\":\"GB\",\"flags\":13,\"stamp\":1599.9,"
                 + "\"note\":\"one\\r\\n  two\",\"rgb\":8421504,\"on\":true,\"emails\":[\"a@x\",\"b@y\"]}}", false);
             HaloClient bare = Fake("", "{\"config\":{\"country\":\"ZZ\",\"rgb\":\"red\"}}", false);
             App.UI(() =>

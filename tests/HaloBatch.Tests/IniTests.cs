@@ -14,8 +14,7 @@ namespace HaloBatch.Tests
         {
             App.Start();
             string f = Path.Combine(Path.GetTempPath(), "initest-" + Path.GetRandomFileName() + ".ini");
-            if (text != null)
-                File.WriteAllText(f, text);
+            File.WriteAllText(f, text);
             return f;
         }
 
