@@ -126,7 +126,7 @@ namespace HaloBatch
             // G.AllColumns, so it never becomes a table column.
             if (title == "-")
             {
-                G.mainwindow.AddColMenu(this.title, false);
+                G.mainwindow.AddColMenu(title, false);
                 return;
             }
             // "<bit3>Alarm" gives the title "Alarm" and the mask 1L << 3 = 8. A missing or

@@ -50,14 +50,16 @@ namespace HaloBatch
         {
             if (Form1.PollList.Count <= 0)
                 return;
-            // Group letters start at 'A' for the first device, and each later device without one
-            // takes the next letter: 'B', then 'C', and so on.
+            // Group letters start at 'A' for the first device; each later device takes the letter
+            // of an earlier device with the same smtp settings, or else the next letter: 'B', then
+            // 'C', and so on.
             HaloClient.Group maxgroup = new HaloClient.Group();
             maxgroup.email = 'A';
             Form1.PollList[0].grouping.email = 'A';
             for (int pass = 1; pass < Form1.PollList.Count; pass++)
             {
                 HaloClient probe = Form1.PollList[pass];
+                probe.grouping.email = (char)0;
                 dynamic compare = probe.StateObj;
                 // Devices with no state are skipped and get no group letter.
                 if (compare == null)
@@ -68,10 +70,10 @@ namespace HaloBatch
                     dynamic state = ha.StateObj;
                     if (state == null)
                         continue;
-                    if (ha.grouping.smtp == 0 &&
+                    if (probe.grouping.email == 0 &&
                         SameTree(SubTree(state, new string[] { "config", "smtp" }),
                                  SubTree(compare, new string[] { "config", "smtp" })))
-                        ha.grouping.smtp = probe.grouping.smtp;
+                        probe.grouping.email = ha.grouping.email;
                 }
                 if (probe.grouping.email == 0)
                     probe.grouping.email = ++maxgroup.email;

@@ -1516,14 +1516,14 @@ namespace HaloBatch
 			string fmt = "GET~/api/device/settimeinfo?dt=%TIME%";
 			Interlocked.Increment(ref Form1.PollCustButsBusy);
 			SettingClocks = 0;
-			G.ini.ReadInt("opts", "setclocktries", 5);
+			int maxtries = G.ini.ReadInt("opts", "setclocktries", 5);
 			int limit = G.ini.ReadInt("opts", "setclocklimit", 1000);
 			string[] parts = fmt.Split('~');
 			G.Log("SetToPCClock ent");
 			HaloClient.DoingSetTime = true;
 			UISleep(1000);
 			G.Log("SetToPCClock beg");
-			for (int mtries = 0; mtries < 5; mtries++)
+			for (int mtries = 0; mtries < maxtries; mtries++)
 				{
 				SettingClocks = 0;
 				foreach (HaloClient ha in G.halos)
@@ -1538,7 +1538,7 @@ namespace HaloBatch
 						if (ha.Selected)
 							{
 							int tries = 0;
-							while (tries < 5)
+							while (tries < maxtries)
 								{
 								string url = parts[1];
 								long beg = G.NOW();
@@ -1989,6 +1989,8 @@ namespace HaloBatch
 			if (act == "SingleLogon")
 				{
 				var lguu = LogOn.GetUserPswdRole("Single Logon User", 1);
+				if (lguu == null)
+					return false;
 				if (singlehc != null)
 					{
 					singlehc.WorkingPassword = singlehc.WorkingUsername="";
@@ -2459,7 +2461,7 @@ namespace HaloBatch
 				defaultname = rgx.Replace(adjusted, "_");
 				caption = "Adjusted name:";
 				} while (defaultname != adjusted);
-			string ss = "PUT~/api/config/gstate/config~{\"devicename\":\"" + defaultname + "\"}";
+			string ss = "PUT~/api/config/gstate/config~{\"devicename\":" + JsonConvert.ToString(defaultname) + "}";
 			if (hc != null)
 				hc.DoAction(ss);
 			else
@@ -2959,6 +2961,7 @@ namespace HaloBatch
 				{
 				String[] arr = System.IO.File.ReadAllLines(fn);
 				foreach (string eachLine in arr)
+					try
 					{
 					string[] b = UnobFus(eachLine, 0).Split('\n');
 					if (b.Length == 1)
@@ -2983,6 +2986,9 @@ namespace HaloBatch
 							}
 						}
 					G.scanner.TryIpPort(h.IPAddress, h.port, 0);
+					}
+					catch
+					{
 					}
 				}
 			catch
@@ -3277,7 +3283,7 @@ namespace HaloBatch
 				ha.Selected = (G.grid.GetCellText(rr, 0) == "T");
 				if (ha.Selected)
 					SelectedCount++;
-					if (ha.find("config.country")!="")
+					if (ha.Selected && ha.find("config.country")!="")
 						SomeHaveCountry = true;
 				}
 			if (SelectedCount > 0)

@@ -132,8 +132,10 @@ namespace HaloBatch
                     grd.Rows[row].DefaultCellStyle.Font = null;
                 if ((tinfo.clropts & ~optsnow & 0x02) != 0)
                 {
-                    cell.Style.BackColor = Color.Empty;
-                    cell.Style.ForeColor = Color.Empty;
+                    if ((optsnow & 4096) == 0)
+                        cell.Style.BackColor = Color.Empty;
+                    if ((optsnow & 8192) == 0)
+                        cell.Style.ForeColor = Color.Empty;
                 }
                 tinfo.clropts = optsnow;
 

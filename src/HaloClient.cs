@@ -163,7 +163,7 @@ namespace HaloBatch
 		// makes up to date on all our queries
 		async Task<int> PollQuery()
 		{
-			foreach (KeyValuePair<string, Str> kvp in Qmap)
+			foreach (KeyValuePair<string, Str> kvp in Qmap.ToList())
 			{
 				string n = kvp.Key;
 				try
@@ -414,7 +414,7 @@ namespace HaloBatch
 			ErrMsg = "Reboot...";
 			Rebooted(true);
 			me = await Fetch(0, "/api/device/exec?command=reboot&verify=" + verification, null, null);
-			if (!String.IsNullOrEmpty(verification))
+			if (!String.IsNullOrEmpty(me))
 				ErrMsg = me;
 
 			RebootPending = false;
@@ -693,7 +693,7 @@ namespace HaloBatch
 
 		static string FormatLabel(string template, string mac, string ser, DateTime dt, HaloClient hc = null)
 		{
-			string str = dt.ToLocalTime().ToString("yyyyMMddhhmm");
+			string str = dt.ToLocalTime().ToString("yyyyMMddHHmm");
 
 			if (ser.Length > 1)
 			{
@@ -1080,7 +1080,7 @@ namespace HaloBatch
 			}
 			if (str.Contains("%HALOLOGON%"))
 			{
-				str = Regex.Replace(str, "%HALOLOGON%", BaseUrlLogon());
+				str = str.Replace("%HALOLOGON%", BaseUrlLogon());
 			}
 			if (str.Contains("%IP%"))
 			{
@@ -1094,8 +1094,8 @@ namespace HaloBatch
 			{
 				str = Regex.Replace(str, "%PORT%", "" + (port & 0xFFFF));
 			}
-			str = Regex.Replace(str, "%USER%", Username);
-			str = Regex.Replace(str, "%PSWD%", Password);
+			str = str.Replace("%USER%", Username);
+			str = str.Replace("%PSWD%", Password);
 			str = Regex.Replace(str, "%EQL%", "=");
 			if (str.Contains("%TIME%"))
 			{
@@ -1578,7 +1578,7 @@ namespace HaloBatch
 			if (NoStatus == 0)
 				NoStatus = G.ini.ReadInt("opts", "nostatus", 0) == 1 ? 1 : -1;
 
-			requestUrl = requestUrl.Replace("%", "%2E");            // must do this first !
+			requestUrl = requestUrl.Replace("%", "%25");            // must do this first !
 			requestUrl = requestUrl.Replace(" ", "%20");            // for example sources/atlas-planet/arrival
 			requestUrl = requestUrl.Replace("\\", "%5C");           // for screenshots e.g. :7682//\\\\settings_11.png
 

@@ -33,17 +33,23 @@ namespace HaloBatch
                 // The callback resolves hosts as they answer; the returned list is then run
                 // through _resolveHost again, and GetMore's duplicate check keeps each address
                 // probed once.
-                IReadOnlyList<IZeroconfHost> sn = await ZeroconfResolver.ResolveAsync("_ipv-media._tcp.local.",
-                    new TimeSpan(0, 0, G.ini.ReadInt("opts", "scantime", 10)),
-                    G.ini.ReadInt("opts", "zconfretries", 2),
-                    G.ini.ReadInt("opts", "zconfretryms", 2000),
-                    _resolveHost);
-                G.Log("Scan done " + sn.Count);
-                foreach (IZeroconfHost host in sn)
-                    _resolveHost(host);
-                G.Log("Scan finished");
-                // Scanning clears only when resolution finishes; an exception in ResolveAsync
-                // would leave it set and block further Scan calls.
+                try
+                {
+                    IReadOnlyList<IZeroconfHost> sn = await ZeroconfResolver.ResolveAsync("_ipv-media._tcp.local.",
+                        new TimeSpan(0, 0, G.ini.ReadInt("opts", "scantime", 10)),
+                        G.ini.ReadInt("opts", "zconfretries", 2),
+                        G.ini.ReadInt("opts", "zconfretryms", 2000),
+                        _resolveHost);
+                    G.Log("Scan done " + sn.Count);
+                    foreach (IZeroconfHost host in sn)
+                        _resolveHost(host);
+                    G.Log("Scan finished");
+                }
+                catch (Exception e)
+                {
+                    G.Log("Scan failed " + e.Message);
+                }
+                // Scanning clears when resolution finishes or fails, so a later Scan can start.
                 Scanning = false;
             }).Start();
         }
@@ -298,17 +304,17 @@ namespace HaloBatch
                 if ((G.ini.ReadInt("opts", "skipchecks", 0) & 1024) != 0)
                     return true;
                 // The expected hashes are looked up under the file name, e.g. "logout.html"; no
-                // entry accepts any content, otherwise the body hash must equal one of the
+                // entry accepts any successful answer, otherwise the body hash must equal one of the
                 // comma-separated values.
                 String valid = G.ini.ReadStr("opts", fname);
                 if (String.IsNullOrWhiteSpace(valid))
-                    return true;
+                    return resp.IsSuccessStatusCode;
                 foreach (String s in valid.Split(','))
                     if (s == hxhash)
                         return true;
                 G.Log(URL + " wrong ");
             }
-            catch (HttpRequestException e)
+            catch (Exception e)
             {
                 G.Log(URL + " : A " + (e.InnerException != null ? e.InnerException : e).Message);
             }
@@ -403,7 +409,7 @@ namespace HaloBatch
         }
         private static void IPv6Timeout(Object source, ElapsedEventArgs e)
         {
-            // The timer fires repeatedly, so this returns once the raw ping set has already been
+            // The timer fires once per scan; this returns if the raw ping set has already been
             // stopped.
             if (RawSocketPing.pingBusy == null)
                 return;
@@ -418,6 +424,7 @@ namespace HaloBatch
             RawSocketPing.Start(FoundIPv6Address);
             IPv6Timer = new System.Timers.Timer(G.ini.ReadInt("opts", "ipv6pingto", 10) * 1000);
             IPv6Timer.Elapsed += IPv6Timeout;
+            IPv6Timer.AutoReset = false;
             IPv6Timer.Enabled = true;
         }
 

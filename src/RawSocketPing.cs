@@ -156,9 +156,9 @@ namespace HaloBatch
                         byte[] icmpPayload = new byte[bytesRead - offset];
                         Array.Copy(rsp.receiveBuffer, offset, icmpPayload, 0, icmpPayload.Length);
                         ProtocolHeaderDefinition.Icmpv6EchoRequest icmpv6echoRspHeader = ProtocolHeaderDefinition.Icmpv6EchoRequest.Create(icmpPayload, ref offset);
-                        // Only echoes carrying our id are reported; the zone is cut, so callers
-                        // get bare addresses like "fe80::1".
-                        if (icmpv6echoRspHeader.Id == rsp.pingId)
+                        // Only echo replies (type 129) carrying our id are reported; the zone is
+                        // cut, so callers get bare addresses like "fe80::1".
+                        if (icmpv6RspHeader.Type == 129 && icmpv6echoRspHeader.Id == rsp.pingId)
                         {
                             String ipa = rsp.responseEndPoint.Address.ToString();
                             ipa = ipa.Split('%')[0];
@@ -168,9 +168,9 @@ namespace HaloBatch
                         // on the same multicast keep arriving.
                         rsp.ReqMsg();
                     }
-                    catch (SocketException e)
+                    catch (Exception e)
                     {
-                        G.Log("Socket error occured in async callback: " + e.Message);
+                        G.Log("Error occured in async callback: " + e.Message);
                     }
                 }
             }

@@ -15,6 +15,7 @@ namespace HaloBatch
     private volatile SemaphoreSlim ready = new SemaphoreSlim (0, 1); 
     private volatile Data returned;
     private volatile bool PacketsBusy;
+    private int late;   // replies still owed to exchanges that timed out
     private SemaphoreSlim locker = new SemaphoreSlim (1, 1);
 
     public class Data
@@ -33,6 +34,10 @@ namespace HaloBatch
 
     public void GotResult (byte[] res, int len)
     {
+      if (late > 0)
+      { Interlocked.Decrement (ref late);
+        return;
+      }
       returned = new Data (res, len);
       ready.Release (); 
     }
@@ -70,7 +75,9 @@ namespace HaloBatch
         if (returned != null)
           res = returned;
         else
-          G.Log (trace + " WS result timeout");
+        { G.Log (trace + " WS result timeout");
+          Interlocked.Increment (ref late);
+        }
       }
       catch (Exception ae) { 
         G.Log (trace + " WS xchg excpt " + ae);
@@ -131,7 +138,7 @@ namespace HaloBatch
             G.Log (mac + " WS recv CloseAsync exception:" + ae);
           }
           G.Log (mac + " WS websocket done");
-          if (pointer != null)
+          if (pointer != null && pointer.websock == this)
           {
             pointer.websock = null;
             pointer.port = 0;

@@ -103,9 +103,9 @@ namespace HaloBatch.Tests
         }
 
         // Right-clicks the row of ip (the grid's mouse-down handler notes where) and chooses item.
-        static void RowMenu(string ip, string item)
+        static IAsyncResult RowMenu(string ip, string item)
         {
-            App.Main.BeginInvoke(new Action(() =>
+            return App.Main.BeginInvoke(new Action(() =>
             {
                 var c = G.grid.grd.GetRowDisplayRectangle(Row(ip).Index, false);
                 typeof(Form1).GetMethod("Grd_MouseDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(App.Main, new object[] { G.grid.grd, new MouseEventArgs(MouseButtons.Right, 1, c.X + 2, c.Y + 2, 0) });
@@ -187,6 +187,11 @@ namespace HaloBatch.Tests
         [Fact]
         public void NewMacSerialComeFromMacdataFolderAndLabelAddsToUnitsCsv()
         {
+            // a local time zone where it is now 15:xx, so the label's 24-hour HH shows
+            int k = ((15 - DateTime.UtcNow.Hour + 36) % 24) - 12;
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Etc/GMT" + (k > 0 ? "-" + k : k < 0 ? "+" + -k : ""));
+            TimeZoneInfo.ClearCachedData();
             string md = Path.Combine(App.Work, "macdata"), ser = "SN" + DateTime.Now.ToString("yyyyMMdd") + "-007";
             Directory.CreateDirectory(md);
             File.Delete(Path.Combine(md, "units.csv"));
@@ -194,7 +199,7 @@ namespace HaloBatch.Tests
                 Work("macdata/" + f.Split('=')[0], f.Split('=')[1]);
             Setup("[actions]\nNew=PUT~/api/config/gstate/versions~{'ser':'%NEWSER%','newmac':'%NEWMAC%'}\nLabel=LABEL\n", A);
             string[] opts = { "macdatafolder", md, "seqnumpat", "-(\\d+)$", "seqdatepat", "^SN(\\d{8})-", "serialtemplate", "SNYYYYMMDD-SEQ",
-                "labeltemplate", "MAC,SERIAL", "labelheader", "mac,serial", "units.csv", md + "/units.csv" };
+                "labeltemplate", "MAC,SERIAL,HH", "labelheader", "mac,serial,hour", "units.csv", md + "/units.csv" };
             for (int i = 0; i < opts.Length; i += 2)
                 G.ini.WriteStr("opts", opts[i], opts[i + 1]);
             // the folder's integrity check runs as at the program's start
@@ -210,7 +215,7 @@ namespace HaloBatch.Tests
                 Assert.True(App.WaitFor(() => App.Row(A).find("versions.ser") == ser));
                 Act("New");     // a device with a serial keeps it
                 Act("Label");
-                Assert.True(App.WaitFor(() => File.Exists(Path.Combine(md, "units.csv")) && read("units.csv") == "mac,serial\r\nB8-27-EB-00-00-1E," + ser + "\r\n"));
+                Assert.True(App.WaitFor(() => File.Exists(Path.Combine(md, "units.csv")) && read("units.csv") == "mac,serial,hour\r\nB8-27-EB-00-00-1E," + ser + "," + DateTime.Now.ToString("HH") + "\r\n"));
                 Assert.Equal("50C2000011\n", read("nextmac"));
             }
             finally
@@ -218,6 +223,8 @@ namespace HaloBatch.Tests
                 for (int i = 0; i < opts.Length; i += 2)
                     G.ini.RemoveKey("opts", opts[i]);
                 HaloClient.MacdataFolder = null;
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
             }
         }
 
@@ -394,6 +401,9 @@ namespace HaloBatch.Tests
             RowMenu(B, "Wide");
             Assert.True(Has(B, "\"devicename\":\"Front_Desk\"", "\"site\":\"127.0.0.31\"", "\"wide\":\"127.0.0.31\""));
             Assert.DoesNotMatch("Front|site|wide", St(A));
+            IAsyncResult cancelled = RowMenu(C, "Logon");
+            App.Answer("Single Logon User", null);
+            App.Main.EndInvoke(cancelled);      // the click ends without a fault
             RowMenu(C, "Logon");
             App.Answer("Single Logon User", "tech2", "pw2");
             Assert.True(App.Status(C, "connected"));

@@ -118,14 +118,21 @@ namespace HaloBatch.Tests
             App.Sign("[cust]\nIP=$IP=1\nStatus=$STATUS=1\nCountry=$COUNTRY=1\nNTP=$NTPMODE=1\nName=config.devicename=1\n"
                 + "Zone=:/api/device/gettimeinfo;Time zone: ([^\\\\]*)=1\nMissing=:/api/nothing=1\nno equals sign\nOff=$USER\n<COLOR>Lux=latest.luxsensor.data.displux=1\nGrp=$GRPEMAIL=1\n");
             App.Device("--ip 127.0.0.50 --name Alpha");
-            App.UI(() => Form1.LoadDeviceList(App.Hlo("cols.hlo", "127.0.0.50")));
+            App.Device("--ip 127.0.0.53");
+            App.Device("--ip 127.0.0.54");
+            Action<string, string> smtp = (ip, server) => new System.Net.WebClient().UploadString("http://" + ip + "/api/config/gstate/config", "PUT", "{\"smtp\":{\"server\":\"" + server + "\"}}");
+            smtp("127.0.0.54", "mail.b");
+            App.UI(() => Form1.LoadDeviceList(App.Hlo("cols.hlo", "127.0.0.50", "127.0.0.53", "127.0.0.54")));
             HaloClient ha = App.Row("127.0.0.50");
             Assert.Equal("Sel|IP|Status|Country|NTP|Name|Zone|Missing|Lux|Grp", Columns());
             Assert.True(Shows(ha, "Status", "connected"));
             Assert.True(Shows(ha, "Zone", "Etc/UTC"));
             Assert.True(Shows(ha, "NTP", "pool.example"));
             Assert.True(Shows(ha, "Lux", "3"));
-            Assert.True(Shows(ha, "Grp", "A"));     // its group letter after a poll round
+            // group letters after a poll round: the same smtp settings share a letter
+            Assert.True(Shows(ha, "Grp", "A") && Shows(App.Row("127.0.0.53"), "Grp", "A") && Shows(App.Row("127.0.0.54"), "Grp", "B"));
+            smtp("127.0.0.53", "mail.b");
+            Assert.True(Shows(App.Row("127.0.0.53"), "Grp", "B"));
             var want = new[] { "127.0.0.50", "United States of America", "Alpha", "" };
             Assert.Equal(want, App.UI(() => new[] { "IP", "Country", "Name", "Missing" }.Select(t => (string)Cell(ha, t).Value).ToArray()));
             Assert.Equal("ff000003/ffffffff", App.UI(() => Cell(ha, "Lux").Style.BackColor.Name + "/" + Cell(ha, "Lux").Style.ForeColor.Name));

@@ -52,6 +52,28 @@ namespace HaloBatch.Tests
         }
 
         [Fact]
+        public void Ipv6ScanRunsItsWholeTimeAfterAnEarlierScan()
+        {
+            // opts ipv6mode 0: the multicast echo listens for opts ipv6pingto seconds
+            G.ini.WriteStr("opts", "ipv6pingto", "3");
+            try
+            {
+                App.Click("Devices", "IPv6 Scan");
+                Assert.True(App.WaitFor(() => RawSocketPing.pingBusy != null, 5000) && App.WaitFor(() => RawSocketPing.pingBusy == null, 10000));
+                System.Threading.Thread.Sleep(2000);
+                App.Click("Devices", "IPv6 Scan");
+                Assert.True(App.WaitFor(() => RawSocketPing.pingBusy != null, 5000));
+                System.Threading.Thread.Sleep(2000);
+                Assert.True(RawSocketPing.pingBusy != null, "the first scan's timer ended the second scan");
+                Assert.True(App.WaitFor(() => RawSocketPing.pingBusy == null, 5000));
+            }
+            finally
+            {
+                G.ini.RemoveKey("opts", "ipv6pingto");
+            }
+        }
+
+        [Fact]
         public void IpScanFindsTheDevicesInTheRangeAndCancelDropsTheRest()
         {
             App.Device("--ip 127.0.0.2");

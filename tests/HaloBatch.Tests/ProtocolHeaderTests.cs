@@ -26,6 +26,7 @@ namespace HaloBatch.Tests
         {
             // The raw ICMPv6 socket hands over the message without its IPv6 header; a UDP socket
             // on ::1 stands in for it, receiving through RawSocketPing's own callback.
+            App.Start();
             var rsp = new RawSocketPing();
             var found = new BlockingCollection<string>();
             const BindingFlags priv = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -39,10 +40,12 @@ namespace HaloBatch.Tests
             {
                 tx.SendTo(Reply((ushort)(rsp.pingId + 1)), rsp.pingSocket.LocalEndPoint);
                 tx.SendTo(Reply(rsp.pingId), rsp.pingSocket.LocalEndPoint);
+                Assert.True(found.TryTake(out string got, 5000), "the echo reply was not reported");
+                Assert.Equal("::1", got);
+                Assert.Empty(found);    // the reply with another id, read first, was not
+                tx.SendTo(new byte[2], rsp.pingSocket.LocalEndPoint);     // too short to read
+                Assert.True(App.WaitFor(() => App.Log().Contains("Error occured in async callback")));
             }
-            Assert.True(found.TryTake(out string got, 5000), "the echo reply was not reported");
-            Assert.Equal("::1", got);
-            Assert.Empty(found);    // the reply with another id, read first, was not
             rsp.Close();
         }
     }

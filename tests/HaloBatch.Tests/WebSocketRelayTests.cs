@@ -145,10 +145,14 @@ namespace HaloBatch.Tests
             Assert.Same(d.Row, again.Row);
             Assert.Equal(rows, App.UI(() => G.halos.Count));
             Assert.Equal(1, again.Row.port);
+            var third = Connect("009000000004", q => Poll);     // while the last socket is still open
+            again.Close();
+            Assert.Same(third.Inst, again.Row.websock);
+            Assert.Equal(1, again.Row.port);
         }
 
         [Fact]
-        public void DeviceThatNeverAnswersTimesOutAndTheNextRequestStillGoes()
+        public void DeviceThatNeverAnswersTimesOutAndTheNextRequestStillGoesWithItsOwnAnswer()
         {
             App.Start();
             G.ini.WriteStr("opts", "wsto", "2000");
@@ -158,6 +162,16 @@ namespace HaloBatch.Tests
                 Assert.True(App.WaitFor(() => d.Got.Count == 1), "no request reached the device");
                 Assert.True(App.WaitFor(() => App.Log().Contains("009000000005 WS result timeout"), 5000), "no timeout after opts wsto");
                 Assert.True(App.WaitFor(() => d.Got.Count >= 2), "the exchange stayed locked after the timeout");
+                // an answer that comes after its request timed out is not the next request's
+                var late = Connect("009000000008", q =>
+                {
+                    string path = q.Split(' ')[1];
+                    if (path == "/slow")
+                        Thread.Sleep(3000);
+                    return path == "/api/config/gstate" ? Poll : "HTTP/1.1 200 OK\r\n\r\n" + path;
+                });
+                Assert.Equal("", Task.Run(() => late.Row.Fetch(0, "/slow")).Result);
+                Assert.Equal("/next", Task.Run(() => late.Row.Fetch(0, "/next")).Result);
             }
             finally
             {
