@@ -198,9 +198,9 @@ namespace DeviceStandin
 					}
 					if (hdr.TryGetValue("Expect", out h) && h.ToLower() == "100-continue")
 					{
+						// straight to the socket: the body may already sit in the read buffer
 						byte[] cont = Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n");
-						s.Write(cont, 0, cont.Length);
-						s.Flush();
+						client.GetStream().Write(cont, 0, cont.Length);
 					}
 					var body = new MemoryStream();
 					if (hdr.TryGetValue("Transfer-Encoding", out h) && h.ToLower().Contains("chunked"))
