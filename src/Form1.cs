@@ -2962,34 +2962,34 @@ namespace HaloBatch
 				String[] arr = System.IO.File.ReadAllLines(fn);
 				foreach (string eachLine in arr)
 					try
-					{
-					string[] b = UnobFus(eachLine, 0).Split('\n');
-					if (b.Length == 1)
-						b = b[0].Split(':');
-					int ndx = G.FindHaloNdx(b[0], null, true);
-					HaloClient h = G.halos[ndx];
-					h.IPAddress = b[0];
-					h.port = System.Convert.ToInt32(b[1]);
-					if (b.Length >= 3)
 						{
-						string Username = UnobFus(b[2], 1);
-						if (!string.IsNullOrWhiteSpace(Username))
+						string[] b = UnobFus(eachLine, 0).Split('\n');
+						if (b.Length == 1)
+							b = b[0].Split(':');
+						int ndx = G.FindHaloNdx(b[0], null, true);
+						HaloClient h = G.halos[ndx];
+						h.IPAddress = b[0];
+						h.port = System.Convert.ToInt32(b[1]);
+						if (b.Length >= 3)
 							{
-							string[] up = Username.Split('\n');
-							h.Username = up[0];
-							h.Password = up[1];
-							if (h.WorkingUsername == "")
+							string Username = UnobFus(b[2], 1);
+							if (!string.IsNullOrWhiteSpace(Username))
 								{
-								h.WorkingUsername = h.Username;
-								h.WorkingPassword = h.Password;
+								string[] up = Username.Split('\n');
+								h.Username = up[0];
+								h.Password = up[1];
+								if (h.WorkingUsername == "")
+									{
+									h.WorkingUsername = h.Username;
+									h.WorkingPassword = h.Password;
+									}
 								}
 							}
+						G.scanner.TryIpPort(h.IPAddress, h.port, 0);
 						}
-					G.scanner.TryIpPort(h.IPAddress, h.port, 0);
-					}
 					catch
-					{
-					}
+						{
+						}
 				}
 			catch
 				{

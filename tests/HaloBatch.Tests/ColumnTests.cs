@@ -120,8 +120,7 @@ namespace HaloBatch.Tests
             App.Device("--ip 127.0.0.50 --name Alpha");
             App.Device("--ip 127.0.0.53");
             App.Device("--ip 127.0.0.54");
-            Action<string, string> smtp = (ip, server) => new System.Net.WebClient().UploadString("http://" + ip + "/api/config/gstate/config", "PUT", "{\"smtp\":{\"server\":\"" + server + "\"}}");
-            smtp("127.0.0.54", "mail.b");
+            Put("127.0.0.54", "{\"smtp\":{\"server\":\"mail.b\"}}");
             App.UI(() => Form1.LoadDeviceList(App.Hlo("cols.hlo", "127.0.0.50", "127.0.0.53", "127.0.0.54")));
             HaloClient ha = App.Row("127.0.0.50");
             Assert.Equal("Sel|IP|Status|Country|NTP|Name|Zone|Missing|Lux|Grp", Columns());
@@ -131,7 +130,7 @@ namespace HaloBatch.Tests
             Assert.True(Shows(ha, "Lux", "3"));
             // group letters after a poll round: the same smtp settings share a letter
             Assert.True(Shows(ha, "Grp", "A") && Shows(App.Row("127.0.0.53"), "Grp", "A") && Shows(App.Row("127.0.0.54"), "Grp", "B"));
-            smtp("127.0.0.53", "mail.b");
+            Put("127.0.0.53", "{\"smtp\":{\"server\":\"mail.b\"}}");
             Assert.True(Shows(App.Row("127.0.0.53"), "Grp", "B"));
             var want = new[] { "127.0.0.50", "United States of America", "Alpha", "" };
             Assert.Equal(want, App.UI(() => new[] { "IP", "Country", "Name", "Missing" }.Select(t => (string)Cell(ha, t).Value).ToArray()));
