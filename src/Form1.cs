@@ -319,9 +319,9 @@ namespace HaloBatch
 			{
 			Expr = new List<string>(stra);
 			Exprha = ha;
-			int fis = Expr2();
+			int result = Expr2();
 			Exprha = null;
-			return fis;
+			return result;
 			}
 		private int CountVals(string key)
 			{
@@ -375,7 +375,7 @@ namespace HaloBatch
 			string err = "";
 			double lo = Convert.ToDouble(low);
 			double high = Convert.ToDouble(hi);
-			int fff = 0;
+			int nullCount = 0;
 			int found = 0;
 			foreach (HaloClient ha in G.halos)
 				{
@@ -392,7 +392,7 @@ namespace HaloBatch
 					{
 					if (ignorenull)
 						continue;
-					fff++;
+					nullCount++;
 					}
 				else
 					found++;
@@ -564,16 +564,16 @@ namespace HaloBatch
 						case "showdif":
 							if (CountVals(bits[1]) > 1)
 								{
-								var aa1 = "";
+								var largestGroup = "";
 								foreach (var vv in ValDict)
 									{
-									if (vv.Value.Length > aa1.Length)
-										aa1 = vv.Value;
+									if (vv.Value.Length > largestGroup.Length)
+										largestGroup = vv.Value;
 									}
 								var aa = "";
 								foreach (var vv in ValDict)
 									{
-									if (vv.Value != aa1 || aa1.Length<16)
+									if (vv.Value != largestGroup || largestGroup.Length<16)
 										aa += vv.Value;
 									}
 								if (aa.Length>10)
@@ -978,22 +978,22 @@ namespace HaloBatch
 			}
 		public static void PositionWindow(Form form, string pref)
 			{
-			int foundwdidth = G.ini.ReadInt("opts", pref + "width", form.Width);
+			int foundwidth = G.ini.ReadInt("opts", pref + "width", form.Width);
 			int foundheight = G.ini.ReadInt("opts", pref + "height", form.Height);
 			int foundleft = G.ini.ReadInt("opts", pref + "left", form.Left);
 			int foundtop = G.ini.ReadInt("opts", pref + "top", form.Top);
-			G.Log("i " + foundleft + "," + foundtop + " " + foundwdidth + "," + foundheight);
-			if (foundwdidth < 200)
-				foundwdidth = 200;
+			G.Log("i " + foundleft + "," + foundtop + " " + foundwidth + "," + foundheight);
+			if (foundwidth < 200)
+				foundwidth = 200;
 			if (foundheight < 200)
 				foundheight = 200;
-			G.Log("l " + foundleft + "," + foundtop + " " + foundwdidth + "," + foundheight);
+			G.Log("l " + foundleft + "," + foundtop + " " + foundwidth + "," + foundheight);
 			var bestscreen = Screen.AllScreens[0].Bounds;
 			var bestdist = int.MaxValue;
 			for (int ij = 0; ij < Screen.AllScreens.Length; ij++)
 				{
 				var sr = Screen.AllScreens[ij].Bounds;
-				int fdist = Math.Abs(sr.Right + sr.Left - (2 * foundleft) - foundwdidth) +
+				int fdist = Math.Abs(sr.Right + sr.Left - (2 * foundleft) - foundwidth) +
 					Math.Abs(sr.Top + sr.Bottom - (2 * foundtop) - foundheight);
 				if (fdist < bestdist)
 					{
@@ -1003,8 +1003,8 @@ namespace HaloBatch
 				G.Log("s " + sr.Left + "," + sr.Top + " " + sr.Right + "," + sr.Bottom + " d=" + fdist);
 				}
 			// make sure window is not bigger than screen
-			if (foundwdidth > bestscreen.Right - bestscreen.Left)
-				foundwdidth = bestscreen.Right - bestscreen.Left;
+			if (foundwidth > bestscreen.Right - bestscreen.Left)
+				foundwidth = bestscreen.Right - bestscreen.Left;
 			if (foundheight > bestscreen.Bottom - bestscreen.Top)
 				foundheight = bestscreen.Bottom - bestscreen.Top;
 			if (foundleft < bestscreen.Left)
@@ -1012,12 +1012,12 @@ namespace HaloBatch
 			if (foundtop < bestscreen.Top)
 				foundtop = bestscreen.Top;
 			// very awkward leaving half off the screen
-			if (foundleft > bestscreen.Right - foundwdidth)
-				foundleft = bestscreen.Right - foundwdidth;
+			if (foundleft > bestscreen.Right - foundwidth)
+				foundleft = bestscreen.Right - foundwidth;
 			if (foundtop > bestscreen.Bottom - foundheight)
 				foundtop = bestscreen.Bottom - foundheight;
-			G.Log("f " + foundleft + "," + foundtop + " " + foundwdidth + "," + foundheight);
-			form.Width = foundwdidth;
+			G.Log("f " + foundleft + "," + foundtop + " " + foundwidth + "," + foundheight);
+			form.Width = foundwidth;
 			form.Height = foundheight;
 			form.Left = foundleft;
 			form.Top = foundtop;
@@ -1220,11 +1220,11 @@ namespace HaloBatch
 			ActiveCustBut = -1;
 			ActiveCustButStep = -1;
 			ActiveCustButDelay = 0;
-			int fff = 0;
+			int butIndex = 0;
 			foreach (ToolStripMenuItem item in menuStrip1.Items)
 				{
 				if ((string)item.Tag == "custom")
-					item.Text =CustButs[fff++][0];
+					item.Text =CustButs[butIndex++][0];
 				}
 			}
 
@@ -1239,25 +1239,25 @@ namespace HaloBatch
 				}
 			if (ActiveCustBut >= 0)
 				return;
-			int fff = 0;
+			int butIndex = 0;
 			foreach (ToolStripMenuItem item1 in menuStrip1.Items)
 				{
 				if ((string)item1.Tag == "custom" && item1.Text == "CANCEL")
-					fff++;
+					butIndex++;
 				if ((string)item1.Tag == "custom" && item1.Text != "CANCEL")
 					{
 					if (item1.Text != s)
 						item1.Text = "---";
 					else
 						{
-						if (CustButs[fff][0] == item1.Text)
+						if (CustButs[butIndex][0] == item1.Text)
 							{
 							item1.Text = "*" + item1.Text + "*";
-							ActiveCustBut = fff;
+							ActiveCustBut = butIndex;
 							ActiveCustButStep = 1;
 							}
 						}
-					fff++;
+					butIndex++;
 					}
 				}
 			}
@@ -1344,11 +1344,11 @@ namespace HaloBatch
 		public static string ComparableVers(string ver)
 			{
 			string x = G.ExtractRegex(ver, "(\\d+.)+\\d+", 0);
-			var x2 = Regex.Matches(x, "\\d+");
+			var numbers = Regex.Matches(x, "\\d+");
 			String rr = "";
-			for (int ij = 0; ij < x2.Count; ij++)
+			for (int ij = 0; ij < numbers.Count; ij++)
 				{
-				rr += x2[ij].Value.PadLeft(20, '0') + ".";
+				rr += numbers[ij].Value.PadLeft(20, '0') + ".";
 				}
 			G.Log("ComparableVers " + ver + " " + x + " " + rr);
 			return rr;
@@ -1424,20 +1424,20 @@ namespace HaloBatch
 			}
 		private void removeDevice(bool keep)
 			{
-			int ww;
+			int gridRow;
 			do
 				{
-				ww = -1;
+				gridRow = -1;
 				foreach (HaloClient h in G.halos)
 					{
 					if (h.Selected == keep)
 						continue;
 					G.halos.Remove(h);
-					ww = FindGridRow(h);
-					G.grid.grd.Rows.RemoveAt(ww);
+					gridRow = FindGridRow(h);
+					G.grid.grd.Rows.RemoveAt(gridRow);
 					break;
 					}
-				} while (ww >= 0);
+				} while (gridRow >= 0);
 			}
 		private string SelectJSONFile()
 			{
@@ -1542,9 +1542,9 @@ namespace HaloBatch
 								{
 								string url = parts[1];
 								long beg = G.NOW();
-								DateTime rsn = DateTime.Now;
-								rsn = rsn.ToLocalTime();
-								string mydt = rsn.ToString("yyyy-MM-dd HH:mm:ss");
+								DateTime now = DateTime.Now;
+								now = now.ToLocalTime();
+								string mydt = now.ToString("yyyy-MM-dd HH:mm:ss");
 								string sendtime = Regex.Replace(mydt, "\\..*", "");
 								if (mydt != sendtime)
 									G.Log("SetToPCClock " + ha.IPAddress + " TIME:" + mydt + " " + sendtime);
@@ -1598,14 +1598,14 @@ namespace HaloBatch
 					MessageBox.Show("ERROR: %COMPARE # of params");
 					return false;
 					}
-				HaloClient dudds = null;
+				HaloClient selectedHalo = null;
 				foreach (DataGridViewRow row in grd.Rows)
 					{
 					HaloClient mh = FindClientByRow(row);
 					if (mh.Selected)
 						{
-						if (dudds == null)
-							dudds = mh;
+						if (selectedHalo == null)
+							selectedHalo = mh;
 						else
 							{
 							MessageBox.Show("ERROR: Too many selected");
@@ -1613,19 +1613,19 @@ namespace HaloBatch
 							}
 						}
 					}
-				if (dudds == null)
+				if (selectedHalo == null)
 					{
 					MessageBox.Show("ERROR: None selected");
 					return false;
 					}
-				string aa = dudds.find(pp[1]);
+				string aa = selectedHalo.find(pp[1]);
 				do
 					{
 					string bb = Form1.PromptString(pp[2], pp[3], "");
 					try
 						{
-						string hhhh = Regex.Match(bb, pp[4]).Groups[1].Value;
-						if (aa.Length > 7 && hhhh == aa)
+						string extracted = Regex.Match(bb, pp[4]).Groups[1].Value;
+						if (aa.Length > 7 && extracted == aa)
 							{
 							using (System.IO.StreamWriter file =
 								new System.IO.StreamWriter(@"Check.txt", true))
@@ -1696,8 +1696,8 @@ namespace HaloBatch
 					}
 				if (next == null)
 					next = grd.Rows[0];
-				HaloClient findrow=FindClientByRow(next);
-				findrow.Selected = true;
+				HaloClient nextHalo=FindClientByRow(next);
+				nextHalo.Selected = true;
 				next.Cells[0].Value = "T";
 				act = act.Substring(6);
 				}
@@ -1766,11 +1766,11 @@ namespace HaloBatch
 					G.Log("Bad %DELAYAFTER" + act);
 					return false;
 					}
-				int m2 = 0;
-				if (!int.TryParse(m.Groups[2].Value, out m2))
-					m2 = 1;
+				int delayMs = 0;
+				if (!int.TryParse(m.Groups[2].Value, out delayMs))
+					delayMs = 1;
 				bool res = _DoClientAction(m.Groups[1].Value + m.Groups[3].Value, single_thread, singlehc, doIllum);
-				UISleep(m2);
+				UISleep(delayMs);
 				return res;
 				}
 			if (act.StartsWith("DELAY:"))
@@ -1837,9 +1837,9 @@ namespace HaloBatch
 				string ntmp = Form1.PromptString("Number", "Enter starting number", "");
 				if (ntmp == null)
 					return false;
-				int year = 0;
-				if(int.TryParse(ntmp, out year))
-					HaloClient.AscendingNumber = year;
+				int startNumber = 0;
+				if(int.TryParse(ntmp, out startNumber))
+					HaloClient.AscendingNumber = startNumber;
 				else
 					return false;
 				}
@@ -1853,8 +1853,8 @@ namespace HaloBatch
 					HaloClient.MaybeQuit("Can't parse BITS of "+act, "Problem");
 					return false;
 					}
-				var dbg = m.Groups[2].ToString();
-				var res = PromptBits(dbg);
+				var bitsSpec = m.Groups[2].ToString();
+				var res = PromptBits(bitsSpec);
 				if (res == null)
 					return false;
 				act = m.Groups[1] + res + m.Groups[3];
@@ -1863,16 +1863,16 @@ namespace HaloBatch
 				{
 				Match m = Regex.Match(act, @"(.*)%INTEGER:(\d*):(\d*):([^%]*)%(.*)", RegexOptions.None);
 				int promi = 0;
-				int elem5 = 0;
+				int tailGroup = 0;
 				if (m.Success)
 					{
 					promi = 4;
-					elem5 = 5;
+					tailGroup = 5;
 					}
 				else
 					{
 					m = Regex.Match(act, @"(.*)%INTEGER:(\d*):(\d*)%(.*)", RegexOptions.None);
-					elem5 = 4;
+					tailGroup = 4;
 					}
 				if (!m.Success)
 					{
@@ -1898,7 +1898,7 @@ namespace HaloBatch
 					ActiveCustButEnd();
 					return false;
 					}
-				act = m.Groups[1] + valu.ToString() + m.Groups[elem5];
+				act = m.Groups[1] + valu.ToString() + m.Groups[tailGroup];
 				}
 			if (act.Contains("%EMAILS:"))
 				{
@@ -1988,14 +1988,14 @@ namespace HaloBatch
 				}
 			if (act == "SingleLogon")
 				{
-				var lguu = LogOn.GetUserPswdRole("Single Logon User", 1);
-				if (lguu == null)
+				var lgu = LogOn.GetUserPswdRole("Single Logon User", 1);
+				if (lgu == null)
 					return false;
 				if (singlehc != null)
 					{
 					singlehc.WorkingPassword = singlehc.WorkingUsername="";
-					singlehc.Username = lguu[0];
-					singlehc.Password = lguu[1];
+					singlehc.Username = lgu[0];
+					singlehc.Password = lgu[1];
 					return true;
 					}
 				return false;
@@ -2139,20 +2139,20 @@ namespace HaloBatch
 				bool forcedelete = prmt.StartsWith("_");
 				if (prmt != "")
 					prmt = prmt.Substring(1);
-				string[] lgu1 = LogOn.GetUserPswdRole(prmt != "" ? prmt : "Enter User & Password", 1);
-				if (lgu1 == null)
+				string[] lgu = LogOn.GetUserPswdRole(prmt != "" ? prmt : "Enter User & Password", 1);
+				if (lgu == null)
 					return false;
-				if (forcedelete && p1.EndsWith("\":\"") && lgu1[0] == "")
+				if (forcedelete && p1.EndsWith("\":\"") && lgu[0] == "")
 					p1 = p1.Substring(0, p1.Length - 3) + "_defeat1234\":\"";
-				act = p1 + lgu1[0] + p3;
+				act = p1 + lgu[0] + p3;
 				m1 = Regex.Match(act, @"(.*)%PSWD%(.*)", RegexOptions.None);
 				if (m1.Success)
 					{
 					p1 = m1.Groups[1].ToString();
 					p3 = m1.Groups[2].ToString();
-					if (forcedelete && p1.EndsWith("\":\"") && lgu1[1] == "")
+					if (forcedelete && p1.EndsWith("\":\"") && lgu[1] == "")
 						p1 = p1.Substring(0, p1.Length - 3) + "_defeat1234\":\"";
-					act = p1 + lgu1[1] + p3;
+					act = p1 + lgu[1] + p3;
 					}
 				}
 			if (act.Contains("%H4USER%"))
@@ -2168,8 +2168,8 @@ namespace HaloBatch
 				}
 			if (act.Contains("%CHANGEUSER%"))
 				{
-				int valid = this.SelectedTypes(singlehc);
-				string[] lgu = LogOn.GetUserPswdRole(((valid & 3) == 3) ? ("Change User (HALO 4 cannot change userid)") : ("Change User"), 3 + ((valid & 2) != 0 ? 8 : 0), singlehc);
+				int selTypes = this.SelectedTypes(singlehc);
+				string[] lgu = LogOn.GetUserPswdRole(((selTypes & 3) == 3) ? ("Change User (HALO 4 cannot change userid)") : ("Change User"), 3 + ((selTypes & 2) != 0 ? 8 : 0), singlehc);
 				if (lgu == null)
 					return false;
 				act = act.Replace("%CHANGEUSER%", lgu[0]);
@@ -2287,28 +2287,28 @@ namespace HaloBatch
 			}
 		private void ConfirmClientAction(string act, string menu, HaloClient singlehc=null)
 			{
-			int valid = SelectedTypes(singlehc);
-			if (Parse(ref act, "$H4$") && valid != 2)
+			int selTypes = SelectedTypes(singlehc);
+			if (Parse(ref act, "$H4$") && selTypes != 2)
 				{
-				if ((valid & 2) == 0 || singlehc != null)
+				if ((selTypes & 2) == 0 || singlehc != null)
 					{
 					MBShow("This is for HALO 4 only. None are selected.");
 					return;
 					}
 				if (MBShow("This is for HALO 4 only. Deselect others ?", "", MessageBoxButtons.YesNo) != DialogResult.Yes)
 					return;
-				SelectType(valid = 2);
+				SelectType(selTypes = 2);
 				}
-			if (Parse(ref act, "$H23$") && valid != 1)
+			if (Parse(ref act, "$H23$") && selTypes != 1)
 				{
-				if ((valid & 1) == 0 || singlehc != null)
+				if ((selTypes & 1) == 0 || singlehc != null)
 					{
 					MBShow("This is for HALO 2,3 only. None are selected.");
 					return;
 					}
 				if (MBShow("This is for HALO 2,3 only. Deselect others ?", "", MessageBoxButtons.YesNo) != DialogResult.Yes)
 					return;
-				SelectType(valid = 1);
+				SelectType(selTypes = 1);
 				}
 			if (singlehc == null)
 				{
@@ -2972,10 +2972,10 @@ namespace HaloBatch
 						h.port = System.Convert.ToInt32(b[1]);
 						if (b.Length >= 3)
 							{
-							string Username = UnobFus(b[2], 1);
-							if (!string.IsNullOrWhiteSpace(Username))
+							string credentials = UnobFus(b[2], 1);
+							if (!string.IsNullOrWhiteSpace(credentials))
 								{
-								string[] up = Username.Split('\n');
+								string[] up = credentials.Split('\n');
 								h.Username = up[0];
 								h.Password = up[1];
 								if (h.WorkingUsername == "")
@@ -3013,9 +3013,9 @@ namespace HaloBatch
 				for (int ix = 0; ix < G.grid.grd.Rows.Count; ix++)
 					{
 					var ho = FindClientByDispRow(ix);
-					string Username = ho.Username + "\n" + ho.Password;
-					Username = ObFus(Username, 1);
-					file.WriteLine(ObFus(ho.IPAddress + "\n" + ho.port + "\n" + Username, 0));
+					string credentials = ho.Username + "\n" + ho.Password;
+					credentials = ObFus(credentials, 1);
+					file.WriteLine(ObFus(ho.IPAddress + "\n" + ho.port + "\n" + credentials, 0));
 					}
 				}
 			}
@@ -3193,8 +3193,8 @@ namespace HaloBatch
 
 		private void DevicesMenuOpeneing(object sender, EventArgs e)
 			{
-			int ss = PingScan.IsBusy();
-			if (ss > 0)
+			int pingBusy = PingScan.IsBusy();
+			if (pingBusy > 0)
 				{
 				iPScanToolStripMenuItem.Text = "Cancel IP Scan";
 				}
@@ -3363,10 +3363,10 @@ namespace HaloBatch
 				OpenWebpage("https://devicevendor.example/halo-features-list-tour/");
 			DlgPrefix = "";
 			}
-		private void GrayUnGray(ToolStripMenuItem actionsToolStripMenuItem, int opt=0)
+		private void GrayUnGray(ToolStripMenuItem menu, int opt=0)
 			{
 			int cc = 0;
-			foreach (object dd in actionsToolStripMenuItem.DropDownItems)
+			foreach (object dd in menu.DropDownItems)
 				{
 				ToolStripMenuItem ts = dd as ToolStripMenuItem;
 				if (ts != null)
@@ -3459,12 +3459,12 @@ namespace HaloBatch
 				prevfile = (prev.Length > 2) ? System.IO.Path.GetFileName(prev) : null;
 				}))
 				{
-				var ff = MBShow("Slow access to\r\n" + prev + "\r\nContinue ?", "Slow disk access", MessageBoxButtons.OKCancel);
+				var answer = MBShow("Slow access to\r\n" + prev + "\r\nContinue ?", "Slow disk access", MessageBoxButtons.OKCancel);
 				if (MBShow("Use different location ?", "Slow disk access", MessageBoxButtons.YesNo) == DialogResult.Yes)
 					{
 					prevdir = prevfile = null;
 					}
-				else if (ff == DialogResult.Cancel)
+				else if (answer == DialogResult.Cancel)
 					return null;
 				}
 			if (!Directory.Exists(prevdir))
@@ -3516,10 +3516,10 @@ namespace HaloBatch
 					string curdr = System.IO.Directory.GetCurrentDirectory();
 					if (!String.IsNullOrWhiteSpace(prevfile))
 						{
-						var ss = new System.Windows.Forms.Timer();
+						var focusTimer = new System.Windows.Forms.Timer();
 						int cnt = 0;
-						ss.Interval = 100;
-						ss.Tick += delegate (object s, EventArgs e)
+						focusTimer.Interval = 100;
+						focusTimer.Tick += delegate (object s, EventArgs e)
 							{
 							cnt++;
 							int fhd = Util1.GetFocus();
@@ -3544,9 +3544,9 @@ namespace HaloBatch
 									}
 								}
 							if (cnt > 5)
-								ss.Stop();
+								focusTimer.Stop();
 							};
-						ss.Start();
+						focusTimer.Start();
 						}
 					if (file.ShowDialog() == DialogResult.OK)
 						{
@@ -3565,8 +3565,8 @@ namespace HaloBatch
 			}
 		private void iPScanToolStripMenuItem_Click(object sender, EventArgs e)
 			{
-			int kk = PingScan.IsBusy();
-			if (kk > 0)
+			int pingBusy = PingScan.IsBusy();
+			if (pingBusy > 0)
 				{
 				PingScan.CancelPingScan();
 				}
