@@ -79,7 +79,7 @@ namespace HaloBatch
         {
             long i = 0;
             long.TryParse(arg, out i);
-            i &= (long)mask;
+            i &= mask;
             return i.ToString();
         }
         /// <summary>
@@ -90,7 +90,7 @@ namespace HaloBatch
         {
             long i = 0;
             long.TryParse(arg, out i);
-            i &= (long)mask;
+            i &= mask;
             if (i == 0)
                 return "_";
             else
@@ -260,7 +260,7 @@ namespace HaloBatch
                         break;
                     case "$PORT":
                         // The low 16 bits of port hold the port number. Higher bits carry flags,
-                        // such as 0x10000000, which is read as HTTPS below.
+                        // such as HaloClient.portIsHTTPS, which is read as HTTPS below.
                         new AColumn(parts[0], (HaloClient ha) => ha.port > 0 ? (ha.port & 65535).ToString() : "", lopts);
                         break;
                     case "$BOX":
@@ -273,7 +273,7 @@ namespace HaloBatch
                         new AColumn(parts[0], (HaloClient ha) => ha.HaloNum.ToString(), lopts);
                         break;
                     case "$HTTPS":
-                        new AColumn(parts[0], (HaloClient ha) => ((ha.port & 0x10000000) != 0) ? "Y" : "N", lopts);
+                        new AColumn(parts[0], (HaloClient ha) => ((ha.port & HaloClient.portIsHTTPS) != 0) ? "Y" : "N", lopts);
                         break;
                     case "$USER":
                         new AColumn(parts[0], (HaloClient ha) => ha.Username, lopts);

@@ -164,8 +164,7 @@ namespace HaloBatch
 					ha.BoxSlot = 0 ;
 					await ha.Fetch(1, "/api/config/gstate/force/", HttpMethod.Put, null,
 						"{\"ledclr\":" + 0 + ",\"secs\":" + 0 + "}");
-					string ans = await ha.Fetch(1, "/api/config/gstate/latest/luxsensor/data/displux", HttpMethod.Get);
-					string lux = ans;
+					string lux = await ha.Fetch(1, "/api/config/gstate/latest/luxsensor/data/displux", HttpMethod.Get);
 					double iux = G.parsed(lux);
 					if (iux > Threshold)
 						{
@@ -219,8 +218,7 @@ namespace HaloBatch
 								{
 								ha.BoxNumber = BoxNum;
 								FindingBoxes--;
-								int TestSlotJunk = ++TestSlot;
-								ha.BoxSlot = TestSlotJunk;
+								ha.BoxSlot = ++TestSlot;
 								G.Log("BOX slot " + ha.mymac + " #" + ha.HaloNum + " lux:" + iux + " box:" + ha.BoxNumber + " slot:" + ha.BoxSlot);
 								if (TestSlot > maxperbox)
 									{
@@ -2903,8 +2901,7 @@ namespace HaloBatch
 			string fn = PickFile("view", "Load Viewed Columns", ".col", "Columns|*.col");
 			if (fn == null)
 				return;
-			var _array = System.IO.File.ReadAllText(fn).Split(';');
-			HashSet<string> setx = new HashSet<string>(_array);
+			HashSet<string> setx = new HashSet<string>(System.IO.File.ReadAllText(fn).Split(';'));
 			UpdateCols(setx, 0);
 			}
 		private void addUserPwdToolStripMenuItem_Click(object sender, EventArgs e)
@@ -3041,7 +3038,7 @@ namespace HaloBatch
 			string res = "";
 			str = obfuxpre + str + obfuxsuf;
 			int seed = 57;
-			ulong mmuls = (mode & 1) != 0 ? (ulong)G.ini.GetMachID() : 0UL;
+			ulong mmuls = (mode & 1) != 0 ? G.ini.GetMachID() : 0UL;
 			for (int ix = str.Length - 1; ix >= 0; ix--)
 				{
 				int isig = str[ix];
@@ -3050,8 +3047,7 @@ namespace HaloBatch
 				mmuls = ((mmuls >> 8) | (mmuls << 56));
 				res = res + isig.ToString("X2");
 				}
-			string b64 = Base64Encode(res);
-			return b64;
+			return Base64Encode(res);
 			}
 		public static string UnobFus(string str, int mode )
 			{
@@ -3059,7 +3055,7 @@ namespace HaloBatch
 				str = "";
 			str = Base64Decode(str);
 			int seed = 57;
-			ulong mmuls = (mode & 1) != 0 ? (ulong)G.ini.GetMachID() : 0UL;
+			ulong mmuls = (mode & 1) != 0 ? G.ini.GetMachID() : 0UL;
 			string res = "";
 			for (int ix = 0; ix < str.Length; ix += 2)
 				{
@@ -3252,15 +3248,15 @@ namespace HaloBatch
 					{
 					if(closeAttempt<G.jsnow()-15000)
 						{
-						DialogResult result= MBShow("Please wait for Halo(s) to update.\r\n(Select close again if you must close HaloDeviceManager)", "Waiting for Halo(s) to update",
+						MBShow("Please wait for Halo(s) to update.\r\n(Select close again if you must close HaloDeviceManager)", "Waiting for Halo(s) to update",
 							MessageBoxButtons.OK);
 						e.Cancel = true;
 						closeAttempt = G.jsnow();
 						return;
 						}
-					DialogResult result2 = MBShow("Select Cancel to continue waiting.\r\nSelect OK to close HaloDeviceManager)", "Waiting for Halo(s) to update",
+					DialogResult result = MBShow("Select Cancel to continue waiting.\r\nSelect OK to close HaloDeviceManager)", "Waiting for Halo(s) to update",
 											MessageBoxButtons.OKCancel);
-					e.Cancel = !(result2 == DialogResult.OK);
+					e.Cancel = !(result == DialogResult.OK);
 					return;
 					}
 				}
@@ -3484,10 +3480,8 @@ namespace HaloBatch
 					Filter = filter
 					})
 					{
-					string curdr = System.IO.Directory.GetCurrentDirectory();
 					if (file.ShowDialog() == DialogResult.OK)
 						{
-						curdr = System.IO.Directory.GetCurrentDirectory();
 						System.IO.Directory.SetCurrentDirectory(currdir);
 						G.ini.WriteStr("opts", iniid, file.FileName);
 						return file.FileName;
@@ -3513,7 +3507,6 @@ namespace HaloBatch
 					Filter = filter
 					})
 					{
-					string curdr = System.IO.Directory.GetCurrentDirectory();
 					if (!String.IsNullOrWhiteSpace(prevfile))
 						{
 						var focusTimer = new System.Windows.Forms.Timer();
@@ -3550,7 +3543,6 @@ namespace HaloBatch
 						}
 					if (file.ShowDialog() == DialogResult.OK)
 						{
-						curdr = System.IO.Directory.GetCurrentDirectory();
 						System.IO.Directory.SetCurrentDirectory(currdir);
 						G.ini.WriteStr("opts", iniid, file.FileName);
 						return file.FileName;

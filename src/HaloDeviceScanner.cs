@@ -379,7 +379,7 @@ namespace HaloBatch
                     {
                         if ((skipchecks & 4) != 0 || await TryURL("https://" + address + ":" + HTTPSport + "/img/halo_logo.png"))
                             if ((skipchecks & 8) != 0 || await TryURL("https://" + address + ":" + HTTPSport + "/logout.html"))
-                                return HTTPSport | 0x10000000;
+                                return HTTPSport | HaloClient.portIsHTTPS;
                     }
                     else
                     {

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 
 namespace HaloBatch.ProtocolHeaderDefinition
 {
@@ -14,7 +15,7 @@ namespace HaloBatch.ProtocolHeaderDefinition
         public const int Ipv6HeaderLength = 40;
         public IPAddress SourceAddress = IPAddress.IPv6Any;
         public IPAddress DestinationAddress = IPAddress.IPv6Any;
-        public byte NextHeader = 58;
+        public byte NextHeader = (byte)ProtocolType.IcmpV6;
         public ushort PayloadLength;
     }
 

@@ -93,7 +93,7 @@ namespace HaloBatch
                                          ProtocolHeaderDefinition.Icmpv6EchoRequest.Icmpv6EchoRequestLength +
                                          32];// use 32 here, not pingPayload.Length so don't worry about initialization ordering here
                 responseEndPoint = new IPEndPoint(IPAddress.IPv6Any, 0);
-                castResponseEndPoint = (EndPoint)responseEndPoint;
+                castResponseEndPoint = responseEndPoint;
             }
         }
 
@@ -111,7 +111,7 @@ namespace HaloBatch
             IPEndPoint localEndPoint = ProtocolHeaderDefinition.SockaddrConvert.GetEndPoint(localAddrByteArray);
             iv6H.SourceAddress = localEndPoint.Address;
             iv6H.DestinationAddress = destEndPoint.Address;
-            iv6H.NextHeader = 58;
+            iv6H.NextHeader = (byte)ProtocolType.IcmpV6;
             icmpv6Header = new ProtocolHeaderDefinition.Icmpv6Header(iv6H);
             icmpv6Header.Type = ProtocolHeaderDefinition.Icmpv6Header.Icmpv6EchoRequestType;
             icmpv6Header.Code = ProtocolHeaderDefinition.Icmpv6Header.Icmpv6EchoRequestCode;
