@@ -600,18 +600,18 @@ namespace HaloBatch
             {
                 string[] parts = str.Split(new char[] { ',' });
 
-                List<object> iii = new List<object>();
+                List<object> fmtArgs = new List<object>();
                 for (int i = 2; i < parts.Length; i++)
                 {
                     string s = GetValu(parts[i].Substring(1), dev, hc,	amac
                     );
                     string typ = parts[i].Substring(0, 1);
                     if (typ == "I")
-                        iii.Add(G.parsei(s));
+                        fmtArgs.Add(G.parsei(s));
                     else
-                        iii.Add(s);
+                        fmtArgs.Add(s);
                 }
-                return (string.Format(parts[1],iii.ToArray()));
+                return (string.Format(parts[1],fmtArgs.ToArray()));
             }
             if (str.StartsWith("<TS3>"))
             {
@@ -631,10 +631,10 @@ namespace HaloBatch
                 if (s == -1) return "---";
                 // Hours wrap at 24 because whole days are prefixed separately. For example, s =
                 // 90061 gives "1d 01:01:01", and s = 3725 gives "01:02:05".
-                string str1 = string.Format("{0:00}:{1:00}:{2:00}", s / 3600 % 24, s / 60 % 60, s % 60);
+                string elapsed = string.Format("{0:00}:{1:00}:{2:00}", s / 3600 % 24, s / 60 % 60, s % 60);
                 if (s >= 86400)
-                    str1 = (s / 86400).ToString() + "d " + str1;
-                return (str1);
+                    elapsed = (s / 86400).ToString() + "d " + elapsed;
+                return (elapsed);
             }
             if (str.StartsWith("<TS4>"))
             {
@@ -687,9 +687,9 @@ namespace HaloBatch
                 dynamic ampx = g.Ampx;
                 if (ampx == null || !ampx.ContainsKey("devices")) continue;
 
-                foreach (dynamic myCell in ampx["devices"])
+                foreach (dynamic dev in ampx["devices"])
                 {
-                    string amac = (string)myCell["mac"];
+                    string amac = (string)dev["mac"];
 
                     // The row key is "<RowId>_<mac>". DoAmplifyAction splits the Tag on '_' to
                     // recover both parts, so a RowId containing '_' would break that split.
@@ -707,7 +707,7 @@ namespace HaloBatch
                         // and SelectCol keeping the grid columns in the same order as CurColumns.
                         DataGridViewCell myGridCell = myRow.Cells[myCellNdx];
 
-                        myGridCell.Value = GetValu(colx.contents, myCell, g , amac );
+                        myGridCell.Value = GetValu(colx.contents, dev, g , amac );
                     }
                 }
             }

@@ -168,8 +168,7 @@ namespace HaloBatch
 				string n = kvp.Key;
 				try
 				{
-					string s = await Fetch(0, n, null, null, null, 4);
-					kvp.Value.s = s;
+					kvp.Value.s = await Fetch(0, n, null, null, null, 4);
 				}
 				catch (Exception e)
 				{
@@ -388,7 +387,7 @@ namespace HaloBatch
 		// wait a while then reboot
 		public async void Reboot(int delay = 0)
 		{
-			string me;
+			string reply;
 
 			if (RebootPending)
 			{
@@ -413,9 +412,9 @@ namespace HaloBatch
 
 			ErrMsg = "Reboot...";
 			Rebooted(true);
-			me = await Fetch(0, "/api/device/exec?command=reboot&verify=" + verification, null, null);
-			if (!String.IsNullOrEmpty(me))
-				ErrMsg = me;
+			reply = await Fetch(0, "/api/device/exec?command=reboot&verify=" + verification, null, null);
+			if (!String.IsNullOrEmpty(reply))
+				ErrMsg = reply;
 
 			RebootPending = false;
 		}
@@ -790,8 +789,8 @@ namespace HaloBatch
 			string seq_pat = G.ini.ReadStr("opts", "seqnumpat");
 			if (String.IsNullOrWhiteSpace(seq_pat))
 				return;
-			string ser_pat = G.ini.ReadStr("opts", "seqdatepat");
-			if (String.IsNullOrWhiteSpace(ser_pat))
+			string date_pat = G.ini.ReadStr("opts", "seqdatepat");
+			if (String.IsNullOrWhiteSpace(date_pat))
 				return;
 			MacdataFolder = G.ini.ReadStr("opts", "macdatafolder", "C:\\macdata") + "\\";
 			if (!GetNewMacLock(null))
@@ -815,7 +814,7 @@ namespace HaloBatch
 				string prevseq = ExtractRegex(curr_bits[2], seq_pat, 1);
 				G.Log("prevseq=" + prevseq + " " + curr_bits[2]);
 				lvl = 4;
-				string prevdate = ExtractRegex(curr_bits[2], ser_pat, 1);
+				string prevdate = ExtractRegex(curr_bits[2], date_pat, 1);
 				G.Log("prevdate=" + prevdate);
 				lvl = 5;
 				string[] nextmac_lines = File.ReadAllLines(MacdataFolder + "nextmac");
@@ -837,7 +836,7 @@ namespace HaloBatch
 				G.Log("nextser=" + nextser_lines[0] + " nextserv=" + template);
 				string nextseq = ExtractRegex(template, seq_pat, 1);
 				G.Log("nextseq=" + nextseq + " " + template);
-				string nextdate = ExtractRegex(template, ser_pat, 1);
+				string nextdate = ExtractRegex(template, date_pat, 1);
 				G.Log("nextdate=" + nextdate );
 				lvl = 12;
 				UInt64 dt = ConvertToUInt64(nextdate, 10, out ok);
@@ -1569,10 +1568,10 @@ namespace HaloBatch
 				if (LOcnt > 0)
 					G.Log(IPAddress + " was overlapping #" + LOcnt + " " + requestUrl + " with " + OverlappingReq);
 				OverlappingReq = requestUrl;
-				string retval1 = await Fetch(timeout, requestUrl, method, binary, json, opts, binret);
+				string retval = await Fetch(timeout, requestUrl, method, binary, json, opts, binret);
 				OverlappingReq = "";
 				Interlocked.Exchange(ref FetchCount, 0);
-				return retval1;
+				return retval;
 			}
 
 			if (NoStatus == 0)
@@ -1642,7 +1641,7 @@ namespace HaloBatch
 								{
 									Halo4Onboarding = true;
 									res.Dispose();
-									ErrMsg = "HALO-4 First-Time Setup::COLOR:ROW:RoyalBlue";
+									ErrMsg = Form1.NeedsH4FirstTime_msg;
 									return "";
 								}
 								if (loc == "/invalidlogon.html")
@@ -1741,10 +1740,10 @@ namespace HaloBatch
 						string _firsttime = find("versions.firsttime");
 						string _needs_eula = IsHalo4 ? "" : find("eula.d.0");
 
-						ErrMsg = Halo4Onboarding ? ("HALO-4 First-Time Setup::COLOR:ROW:RoyalBlue")
-							: (_is_firsttime == "True") ? ("Requires first-time setup::COLOR:ROW:RoyalBlue")
-							: (_is_firsttime == "False" && _needs_eula == "") ? (_firsttime == "0") ? ("Requires upgrade options::COLOR:ROW:DodgerBlue") : ("Requires EULA information::COLOR:ROW:CornflowerBlue")
-							: (Password == mymac && !IsHalo4) ? ("Change password::COLOR:ROW:RoyalBlue") : ("connected");
+						ErrMsg = Halo4Onboarding ? (Form1.NeedsH4FirstTime_msg)
+							: (_is_firsttime == "True") ? (Form1.NeedsFirstTime_msg)
+							: (_is_firsttime == "False" && _needs_eula == "") ? (_firsttime == "0") ? (Form1.NeedsUpgradeConfig_msg) : (Form1.NeedsEulaInfo_msg)
+							: (Password == mymac && !IsHalo4) ? (Form1.ChangePassword_msg) : ("connected");
 						if (NoStatus == 1)
 							ErrMsg = "connected";
 					}
@@ -1790,15 +1789,15 @@ namespace HaloBatch
 			string ha2 = MD5_(md5, String.Format("{0}:{1}", method, requestUrl));
 			string response = MD5_(md5, String.Format("{0}:{1}:{2}:{3}:{4}:{5}", ha1, nonce, nc, cnonce, qop, ha2));
 			return "username=\"" + username
-				+ "\", realm=\"" + Convert.ToString(realm)
-				+ "\", nonce=\"" + Convert.ToString(nonce)
+				+ "\", realm=\"" + realm
+				+ "\", nonce=\"" + nonce
 				+ "\", uri=\"" + requestUrl.Replace("\"", "%22")
-				+ "\", algorithm=" + Convert.ToString(algorithm)
-				+ ", response=\"" + Convert.ToString(response) + "\", "
-				+ (opaque != null ? "opaque=\"" + Convert.ToString(opaque) + "\", " : "")
-				+ "qop=" + Convert.ToString(qop)
-				+ ", nc=" + Convert.ToString(nc)
-				+ ", cnonce=\"" + Convert.ToString(cnonce) + "\"";
+				+ "\", algorithm=" + algorithm
+				+ ", response=\"" + response + "\", "
+				+ (opaque != null ? "opaque=\"" + opaque + "\", " : "")
+				+ "qop=" + qop
+				+ ", nc=" + nc
+				+ ", cnonce=\"" + cnonce + "\"";
 		}
 
 		public static string extract(string ins, string ipat)
@@ -1873,13 +1872,13 @@ namespace HaloBatch
 			}
 
 			HttpRequestMessage request = new HttpRequestMessage(method, BaseUrl() + requestUrl);
-			FileStream stream2 = null;
+			FileStream fileStream = null;
 
 			if (json != null && json.StartsWith("BIN:"))
 			{
 				string fname = json.Substring(4);
-				stream2 = File.OpenRead(fname);
-				request.Content = new StreamContent(stream2);
+				fileStream = File.OpenRead(fname);
+				request.Content = new StreamContent(fileStream);
 				request.Content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
 			}
 			else
@@ -1937,10 +1936,10 @@ namespace HaloBatch
 				{
 					G.Log("          " + response.StatusCode + " " + response.Headers.WwwAuthenticate + " " + response.Headers);
 				}
-				if (stream2 != null)
+				if (fileStream != null)
 				{
-					stream2.Dispose();
-					stream2 = null;
+					fileStream.Dispose();
+					fileStream = null;
 				}
 				long t2 = (ResponseTime = G.NOW()) - start;
 				if (t2 > 3000)
@@ -1962,8 +1961,8 @@ namespace HaloBatch
 				TimeoutCnt = 0;
 			}
 
-			if (stream2 != null)
-				stream2.Dispose();
+			if (fileStream != null)
+				fileStream.Dispose();
 
 			if (!havetimeout)
 				DoneOne(ref req_pending);
