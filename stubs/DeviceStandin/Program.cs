@@ -94,11 +94,11 @@ namespace DeviceStandin
 			byte[] ipb = IPAddress.Parse(Ip).GetAddressBytes();
 			if (Mac == null)
 				Mac = String.Format("b8-27-eb-{0:x2}-{1:x2}-{2:x2}", ipb[1], ipb[2], ipb[3]);
-			string macpass = Mac.Replace("-", "").ToUpper();
+			string macHex = Mac.Replace("-", "").ToUpper();
 			if (User != null && Pass == null)
-				Pass = macpass;				// factory password: the MAC, which HaloClient flags as "Change password"
+				Pass = macHex;				// factory password: the MAC, which HaloClient flags as "Change password"
 			if (name == null)
-				name = "Halo-" + macpass.Substring(6);
+				name = "Halo-" + macHex.Substring(6);
 			Onboarding = Halo4 && firsttime;
 			if (Onboarding)
 				User = Pass = null;			// no users until the onboarding POST creates one
@@ -116,11 +116,11 @@ namespace DeviceStandin
 					["___ampx"] = new JObject
 					{
 						["devices"] = new JArray(
-							new JObject { ["mac"] = macpass.Substring(0, 10) + "A1", ["name"] = name + "-amp1", ["zone"] = 1 },
-							new JObject { ["mac"] = macpass.Substring(0, 10) + "A2", ["name"] = name + "-amp2", ["zone"] = 2 })
+							new JObject { ["mac"] = macHex.Substring(0, 10) + "A1", ["name"] = name + "-amp1", ["zone"] = 1 },
+							new JObject { ["mac"] = macHex.Substring(0, 10) + "A2", ["name"] = name + "-amp2", ["zone"] = 2 })
 					}
 				},
-				["versions"] = new JObject { ["ver"] = Halo4 ? "4.1.2" : "2.10.3", ["ser"] = "SB" + macpass.Substring(4), ["name"] = Halo4 ? "HALO-4" : "HALO" },
+				["versions"] = new JObject { ["ver"] = Halo4 ? "4.1.2" : "2.10.3", ["ser"] = "SB" + macHex.Substring(4), ["name"] = Halo4 ? "HALO-4" : "HALO" },
 				["workers"] = new JObject { ["starttime"] = Now() },
 				["eula"] = new JObject { ["d"] = (firsttime || eula || upgrade) ? new JArray() : new JArray("Stand In", "Test Org", "test@example.com", "555-0100", Now()) },
 				["force"] = new JObject { ["ledclr"] = 0, ["secs"] = 0 },

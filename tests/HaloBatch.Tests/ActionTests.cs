@@ -169,7 +169,7 @@ namespace HaloBatch.Tests
         public void RebootUseDhcpRebootAfterRestartAndSetClocksSetsPcTime()
         {
             Setup("[actions]\nReboot=REBOOT\nDhcp=UseDHCP\nCountry=" + Cfg + "{'country':'CA'}%REBOOTAFTER%%RECONNECTAFTER%\nClocks=SETCLOCKS\n", A);
-            string t = Booted(A, null), time = "http://" + A + "/api/device/";
+            string t = Booted(A, null), api = "http://" + A + "/api/device/";
             foreach (string a in new[] { "Reboot", "Dhcp", "Country" })
             {
                 Act(a);
@@ -178,10 +178,10 @@ namespace HaloBatch.Tests
             }
             Assert.True(Has(A, "\"net\":{\"static\":false}", "\"country\":\"CA\""));
             var wc = new WebClient();
-            wc.DownloadString(time + "settimeinfo?dt=2001-01-01%2000:00:00");
-            Assert.Contains("Network time on: no", wc.DownloadString(time + "gettimeinfo"));
+            wc.DownloadString(api + "settimeinfo?dt=2001-01-01%2000:00:00");
+            Assert.Contains("Network time on: no", wc.DownloadString(api + "gettimeinfo"));
             Act("Clocks");
-            Assert.True(App.WaitFor(() => wc.DownloadString(time + "gettimeinfo").Contains("Network time on: yes")));
+            Assert.True(App.WaitFor(() => wc.DownloadString(api + "gettimeinfo").Contains("Network time on: yes")));
         }
 
         [Fact]

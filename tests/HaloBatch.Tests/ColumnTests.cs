@@ -314,11 +314,11 @@ namespace HaloBatch.Tests
         [Fact]
         public void CheckRuleKindsReportOnlyTheSelectedDevicesThatFail()
         {
-            string valid = File.ReadAllText(Path.Combine(App.Work, "HaloDevMan.ini"));
+            string shipped = File.ReadAllText(Path.Combine(App.Work, "HaloDevMan.ini"));
             string path = Path.Combine(App.Work, "valid.ini");
             Action<string[]> rules = r =>
             {
-                File.WriteAllText(path, Regex.Replace(valid, @"\[valid\][^\[]*", "[valid]\r\n" + string.Join("\r\n", r) + "\r\n"));
+                File.WriteAllText(path, Regex.Replace(shipped, @"\[valid\][^\[]*", "[valid]\r\n" + string.Join("\r\n", r) + "\r\n"));
                 App.UI(() => { G.ini = new Ini(path); App.Main.LoadMenus(); });
             };
             rules(new[] {

@@ -31,7 +31,7 @@ namespace HaloBatch.Tests
             var found = new BlockingCollection<string>();
             const BindingFlags priv = BindingFlags.NonPublic | BindingFlags.Instance;
             typeof(RawSocketPing).GetField("FoundIP", priv).SetValue(rsp, (Func<string, int>)(ip => { found.Add(ip); return 0; }));
-            typeof(RawSocketPing).GetField("receiveBuffer", priv).SetValue(rsp, new byte[Ipv6Header.Ipv6HeaderLength + 8 + 32]);
+            typeof(RawSocketPing).GetField("receiveBuffer", priv).SetValue(rsp, new byte[Ipv6Header.Ipv6HeaderLength + Icmpv6Header.Icmpv6HeaderLength + Icmpv6EchoRequest.Icmpv6EchoRequestLength + 32]);
             rsp.pingSocket = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
             rsp.pingSocket.Bind(new IPEndPoint(IPAddress.IPv6Loopback, 0));
             rsp.castResponseEndPoint = new IPEndPoint(IPAddress.IPv6Any, 0);
